@@ -305,7 +305,7 @@ public static class ShieldBlur
         var keystream = aes.EncryptEcb(counters, PaddingMode.None);
         // The keystream is rounded up to whole blocks, so it is trimmed here. For example, 100
         // bytes need 7 blocks, which is 112 bytes cut back to 100.
-        return keystream.Length == length ? keystream : keystream[..(length)];
+        return keystream.Length == length ? keystream : keystream.AsSpan(0, length).ToArray();
     }
 
     /// <summary>
