@@ -268,3 +268,9 @@ internal static class AiService
         return message;
     }
 }
+
+/// <summary>
+/// One model entry: the settings key, the label shown, the SyncNode model id, the image input's
+/// name and shape, whether it takes a duration, and the extra inputs BuildInput copies in.
+/// </summary>
+internal sealed record AiModel(string Key, string Label, string Id, string ImageField, bool ImageAsArray, bool SupportsDuration, Dictionary<string, object?>? Extras);

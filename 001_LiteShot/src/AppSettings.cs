@@ -16,8 +16,8 @@ namespace LiteShot
         public DateTime Time { get; set; }
         public string Url { get; set; } = "";
         public DateTime? Expires { get; set; }
-        public string Id { get; set; }
-        public string DeleteToken { get; set; }
+        public string? Id { get; set; }
+        public string? DeleteToken { get; set; }
         /// <summary>
         /// Compared against local time on every read, so a record turns expired without any write,
         /// and a record with no Expires never expires. With default serializer options this
@@ -75,11 +75,16 @@ namespace LiteShot
         public bool AskWhereToSave { get; set; } = true;
         public string ImageFormat { get; set; } = "png";
         public int JpegQuality { get; set; } = 92;
-        public string LastSaveDirectory { get; set; }
+        public string? LastSaveDirectory { get; set; }
 
         public string UploadLifetime { get; set; } = "24h";
-        public string FortefileServer { get; set; }
-        public string SyncNodeKey { get; set; }
+        public string? FortefileServer { get; set; }
+        public string? SyncNodeKey { get; set; }
+        /// <summary>
+        /// Null or blank keeps SyncNodeClient's own address; TrayApp.ApplySettings points the
+        /// client at any other.
+        /// </summary>
+        public string? SyncNodeServer { get; set; }
 
         public string AiEditModel { get; set; } = "kontext-pro";
         public string AiEditCustomModel { get; set; } = "";
@@ -96,8 +101,8 @@ namespace LiteShot
         public List<string> AiEditPrompts { get; set; } = new();
         public List<string> AiVideoPrompts { get; set; } = new();
         public bool ShowMagnifier { get; set; }
-        public bool BrightMode { get; set; }        // bright selection area (default dim/fogged)
-        public bool ButtonLabels { get; set; }      // destination buttons show full words
+        public bool BrightMode { get; set; }        // solid black toolbars, bigger white icons, yellow for what is on
+        public bool ButtonLabels { get; set; }      // a short name on every toolbar button
         public bool CaptureCursor { get; set; }     // include the mouse pointer in the capture
         public bool DetectWindows { get; set; } = true;
         public bool HidePersonalInfo { get; set; }
@@ -112,10 +117,10 @@ namespace LiteShot
         public bool ShowNotifications { get; set; } = true;
         public bool CheckForUpdates { get; set; } = true;
         public bool AutoUpdate { get; set; }
-        public string UpdateServer { get; set; }
+        public string? UpdateServer { get; set; }
         public DateTime? LastUpdateCheck { get; set; }
-        public string InstallId { get; set; }
-        public string LastCountedDay { get; set; }
+        public string? InstallId { get; set; }
+        public string? LastCountedDay { get; set; }
         public bool CountUsage { get; set; } = true;
         public string UpdateChannel { get; set; } = "stable";
 
@@ -129,12 +134,12 @@ namespace LiteShot
         public string TextAlign { get; set; } = "Left";
         public string TextLook { get; set; } = "Plain";
 
-        public string LastRunVersion { get; set; }
-        public string LatestVersion { get; set; }
+        public string? LastRunVersion { get; set; }
+        public string? LatestVersion { get; set; }
         public DateTime? UpdatedAt { get; set; }
 
-        public string NotesVersion { get; set; }
-        public string Notes { get; set; }
+        public string? NotesVersion { get; set; }
+        public string? Notes { get; set; }
 
         public bool FirstRunShown { get; set; }      // one-time welcome
 
@@ -146,7 +151,7 @@ namespace LiteShot
         /// <summary>
         /// Null until a region has been stored; when set it is expected to hold four values.
         /// </summary>
-        public int[] LastRegion { get; set; }        // x, y, w, h of the last capture, virtual-screen coords
+        public int[]? LastRegion { get; set; }        // x, y, w, h of the last capture, virtual-screen coords
         public List<UploadRecord> Uploads { get; set; } = new();   // completed uploads, for the manager
 
         /// <summary>

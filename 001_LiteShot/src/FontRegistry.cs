@@ -149,28 +149,35 @@ namespace LiteShot
             new InstalledFontCollection().Families.Select(f => f.Name);
 
         /// <summary>Best family for a name, falling back to the default.</summary>
-        public static FontFamily Resolve(string name)
+        public static FontFamily Resolve(string? name)
         {
             // Lookup order: loaded private families first, ignoring case; then a system font by
-            // name, whose constructor throws ArgumentException when none exists. A null or empty
-            // name, or a name found in neither place, ends at Ui.SemiboldFamily.
+            // name, which counts only when the family made reports that name back (Windows throws
+            // ArgumentException for a missing one, Mono silently substitutes another). A null or
+            // empty name, or a name found in neither place, ends at Ui.SemiboldFamily.
             if (!string.IsNullOrEmpty(name))
             {
                 lock (gate)
                     foreach (var f in privateFamilies)
                         if (string.Equals(f.Name, name, StringComparison.OrdinalIgnoreCase))
                             return f;
-                try { return new FontFamily(name); }
+                try
+                {
+                    var family = new FontFamily(name);
+                    if (string.Equals(family.Name, name, StringComparison.OrdinalIgnoreCase))
+                        return family;
+                    family.Dispose();
+                }
                 catch (ArgumentException) { /* not installed */ }
             }
             return Ui.SemiboldFamily;
         }
 
         /// <summary>
-        /// Uses the same lookup order as Resolve but has no fallback. The probe family is disposed
-        /// at once because only its successful construction matters.
+        /// Uses the same lookup order and name check as Resolve but has no fallback. The probe
+        /// family is disposed at once because only its name matters.
         /// </summary>
-        public static bool IsAvailable(string name)
+        public static bool IsAvailable(string? name)
         {
             lock (gate)
                 if (privateFamilies.Any(f => string.Equals(f.Name, name,
@@ -178,17 +185,18 @@ namespace LiteShot
                     return true;
             try
             {
-                using var f = new FontFamily(name);
-                return true;
+                using var f = new FontFamily(name!);
+                return string.Equals(f.Name, name, StringComparison.OrdinalIgnoreCase);
             }
             catch (ArgumentException) { return false; }
         }
 
         /// <summary>
         /// Copies a font into your Fonts folder, loads it, and returns its
-        /// first family name — what gets stored and drawn from then on.
+        /// first family name — what gets stored and drawn from then on (null when the file holds
+        /// no readable family).
         /// </summary>
-        public static string AddUserFont(string path)
+        public static string? AddUserFont(string path)
         {
             // Unlike in LoadFile, errors from creating the folder or copying the file are not
             // caught and reach the caller.

@@ -29,15 +29,22 @@ internal static class ImageOutput
 	/// </summary>
 	public static void CopyToClipboard(Bitmap img)
 	{
+		// The clipboard gets a copy kept here until the next copy: Mono's X11 clipboard holds on to
+		// the bitmap it was given, and callers dispose theirs right after.
+		var copy = new Bitmap(img);
 		var data = new DataObject();
-		data.SetData(DataFormats.Bitmap, true, img);
+		data.SetData(DataFormats.Bitmap, true, copy);
 		// The stream is not disposed here because the clipboard reads it when the data object is
 		// placed.
 		data.SetData("PNG", false, new MemoryStream(ToPng(img)));
 		// The final true keeps the data after the app exits. A busy clipboard is retried up to 10
 		// times, 100 ms apart.
 		Clipboard.SetDataObject(data, true, 10, 100);
+		clipboardImage?.Dispose();
+		clipboardImage = copy;
 	}
+
+	private static Bitmap? clipboardImage;
 
 	/// <summary>The image file extension matching <c>AppSettings.Current.ImageFormat</c>.</summary>
 	public static string Extension => AppSettings.Current.ImageFormat switch
@@ -187,12 +194,17 @@ internal static class ImageOutput
 		return true;
 	}
 
-	/// <summary>Opens Explorer with the given file selected.</summary>
+	/// <summary>Opens Explorer with the given file selected (elsewhere: its folder).</summary>
 	public static void RevealInExplorer(string path)
 	{
 		// "/select," with the quoted path opens the parent folder and highlights the file.
 		// Failures are swallowed.
-		try { Process.Start("explorer.exe", "/select,\"" + path + "\""); } catch { /* ignore */ }
+		try
+		{
+			if (Native.IsWindows) Process.Start("explorer.exe", "/select,\"" + path + "\"");
+			else XdgOpen(Path.GetDirectoryName(path)!);
+		}
+		catch { /* ignore */ }
 	}
 
 	/// <summary>Opens the folder in Explorer, creating it if missing.</summary>
@@ -201,7 +213,8 @@ internal static class ImageOutput
 		try
 		{
 			Directory.CreateDirectory(folder);
-			Process.Start("explorer.exe", "\"" + folder + "\"");
+			if (Native.IsWindows) Process.Start("explorer.exe", "\"" + folder + "\"");
+			else XdgOpen(folder);
 		}
 		catch { /* ignore */ }
 	}
@@ -209,6 +222,16 @@ internal static class ImageOutput
 	public static void OpenUrl(string url)
 	{
 		// UseShellExecute hands the URL to the default handler; .NET 8 defaults it to false.
-		try { Process.Start(new ProcessStartInfo(url) { UseShellExecute = true }); } catch { /* ignore */ }
+		// Elsewhere shell execution fails (Mono), so the desktop's opener gets it.
+		try
+		{
+			if (Native.IsWindows) Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
+			else XdgOpen(url);
+		}
+		catch { /* ignore */ }
 	}
+
+	/// <summary>Opens a file, folder or URL with the desktop's default handler off Windows.</summary>
+	private static void XdgOpen(string target) =>
+		Process.Start(new ProcessStartInfo("xdg-open", "\"" + target + "\"") { UseShellExecute = false })?.Dispose();
 }

@@ -83,7 +83,7 @@ internal sealed class ImageViewerForm : Form
             return;
         // The bar is 30 pixels at 96 DPI and scales with the monitor, for example 45 pixels at 144
         // DPI.
-        var bar = (int)(30 * DeviceDpi / 96f);
+        var bar = (int)(30 * Dpi.Of(this) / 96f);
         hint.SetBounds(0, ClientSize.Height - bar, ClientSize.Width, bar);
         // The canvas gets the rest, never less than one pixel tall.
         canvas.SetBounds(0, 0, ClientSize.Width, Math.Max(1, ClientSize.Height - bar));
@@ -119,7 +119,7 @@ internal sealed class ImageViewerForm : Form
             {
                 // If setting the clipboard throws, the error is swallowed and the hint keeps its
                 // old text.
-                try { Clipboard.SetImage(image); hint.Text = "Copied the screenshot"; }
+                try { ImageOutput.CopyToClipboard(image); hint.Text = "Copied the screenshot"; }
                 catch { }
                 return true;
             }

@@ -65,21 +65,32 @@ internal sealed class KeyboardHook : IDisposable
 
     private void Run()
     {
-        threadId = Native.GetCurrentThreadId();
-        // Windows keeps only a native pointer to the delegate, so the field has to stay alive for
-        // as long as the hook is installed.
-        proc = Callback; // keep a reference: a collected delegate would crash the hook
-        handle = Native.SetWindowsHookEx(Native.WH_KEYBOARD_LL, proc, Native.GetModuleHandle(null), 0);
-        ready.Set();
-        // Low-level hook callbacks are delivered through this thread's message loop, so the loop
-        // must keep running for the hook to fire. WM_QUIT ends it.
-        while (Native.GetMessage(out Native.MSG msg, IntPtr.Zero, 0, 0) > 0)
+        // Where user32/kernel32 are missing (Mono on Linux) the calls throw; an exception here
+        // would end the process. The hook then stays uninstalled (IsInstalled is false) and the
+        // constructor stops waiting at once.
+        try
         {
-            Native.TranslateMessage(ref msg);
-            Native.DispatchMessage(ref msg);
+            threadId = Native.GetCurrentThreadId();
+            // Windows keeps only a native pointer to the delegate, so the field has to stay alive for
+            // as long as the hook is installed.
+            proc = Callback; // keep a reference: a collected delegate would crash the hook
+            handle = Native.SetWindowsHookEx(Native.WH_KEYBOARD_LL, proc, Native.GetModuleHandle(null), 0);
+            ready.Set();
+            // Low-level hook callbacks are delivered through this thread's message loop, so the loop
+            // must keep running for the hook to fire. WM_QUIT ends it.
+            while (Native.GetMessage(out Native.MSG msg, IntPtr.Zero, 0, 0) > 0)
+            {
+                Native.TranslateMessage(ref msg);
+                Native.DispatchMessage(ref msg);
+            }
+            if (handle != IntPtr.Zero) Native.UnhookWindowsHookEx(handle);
+            handle = IntPtr.Zero;
         }
-        if (handle != IntPtr.Zero) Native.UnhookWindowsHookEx(handle);
-        handle = IntPtr.Zero;
+        catch (Exception) { /* not installed: handle stays zero */ }
+        finally
+        {
+            ready.Set();
+        }
     }
 
     private IntPtr Callback(int nCode, IntPtr wParam, IntPtr lParam)
@@ -96,7 +107,7 @@ internal sealed class KeyboardHook : IDisposable
             if (vk == heldVk) // autorepeat or release of a swallowed press
             {
                 if (!down) heldVk = -1;
-                return 1;
+                return (IntPtr)1;
             }
 
             if (down && !IsModifier(vk) && !IsDown(0x5B) && !IsDown(0x5C)) // a new non-modifier press without Win held
@@ -113,13 +124,13 @@ internal sealed class KeyboardHook : IDisposable
                     // BeginInvoke returns at once; blocking inside a low-level hook would stall
                     // all keyboard input system-wide.
                     invoker.BeginInvoke(new Action(() => intercept(combo)));
-                    return 1;
+                    return (IntPtr)1;
                 }
                 if (Array.IndexOf(hotkeys, combo) >= 0)
                 {
                     heldVk = vk;
                     invoker.BeginInvoke(new Action(() => Pressed?.Invoke(combo)));
-                    return 1;
+                    return (IntPtr)1;
                 }
             }
         }
@@ -143,7 +154,11 @@ internal sealed class KeyboardHook : IDisposable
     {
         // The hook thread ends by itself on WM_QUIT and unhooks on its own thread. If the thread
         // never started its loop, threadId stays 0 and nothing is posted.
-        if (threadId != 0) Native.PostThreadMessage(threadId, Native.WM_QUIT, IntPtr.Zero, IntPtr.Zero);
+        try
+        {
+            if (threadId != 0) Native.PostThreadMessage(threadId, Native.WM_QUIT, IntPtr.Zero, IntPtr.Zero);
+        }
+        catch (Exception) { /* no user32: nothing to end */ }
         thread.Join(1000);
         ready.Dispose();
     }

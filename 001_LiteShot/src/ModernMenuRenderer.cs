@@ -81,7 +81,7 @@ internal sealed class ModernMenuRenderer : ToolStripProfessionalRenderer
         g.SmoothingMode = SmoothingMode.AntiAlias;
         // Scale is 1 when the item has no owner; at 144 DPI it is 1.5, giving a 6-pixel side
         // inset, 1.5-pixel top and bottom insets and a 7.5-pixel radius.
-        var scale = e.Item.Owner?.DeviceDpi / 96f ?? 1f;
+        var scale = e.Item.Owner is { } o ? Dpi.Of(o) / 96f : 1f;
         using var path = Ui.RoundRect(new RectangleF(4 * scale, 1 * scale, e.Item.Width - 8 * scale, e.Item.Height - 2 * scale), 5 * scale);
         // Since Windows 10 apps context menus highlight with a translucent tint of the text color, not the accent color.
         using var fill = new SolidBrush(SystemTheme.HighContrast ? SystemColors.Highlight : dark ? Color.FromArgb(24, 255, 255, 255) : Color.FromArgb(14, 0, 0, 0));

@@ -354,6 +354,7 @@ internal static class NameLists
         romanov sergeev kuzmin frolov dmitriev korolev gusev kiselev maksimov polyakov sorokin vinogradov kovalev belov
         medvedev antonov tarasov zhukov baranov filippov komarov davydov bogdanov osipov sidorov ivanova smirnova
         kuznetsova popova petrova sokolova volkova novikova morozova
+        bose colombo hampton newton norton sims tang
         """);
     /// <summary>
     /// Tokens that typically sit just before a name, such as greetings and contact verbs. Spelling

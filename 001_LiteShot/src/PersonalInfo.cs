@@ -218,3 +218,6 @@ internal static class PersonalInfo
         return kept;
     }
 }
+
+/// <summary>A place to hide, in image coordinates: recognised text, or a face (blurred as an oval).</summary>
+internal sealed record Redaction(Rectangle Area, bool Face);

@@ -197,7 +197,7 @@ sealed class FieldBox : Panel
     {
         base.OnLayout(levent);
         // 12 px at 96 DPI, 18 px at 144 DPI.
-        int pad = (int)(12 * DeviceDpi / 96f);
+        int pad = (int)(12 * Dpi.Of(this) / 96f);
         // The width floor of 10 keeps the TextBox usable when the panel is narrower than twice the
         // padding.
         Box.SetBounds(pad, (Height - Box.Height) / 2, Math.Max(10, Width - pad * 2), Box.Height);
@@ -207,7 +207,7 @@ sealed class FieldBox : Panel
     {
         Graphics g = e.Graphics;
         g.SmoothingMode = SmoothingMode.AntiAlias;
-        float s = DeviceDpi / 96f;
+        float s = Dpi.Of(this) / 96f;
         var box = new RectangleF(0.5f, 0.5f, Width - 1.5f, Height - 1.5f);
         using var path = Ui.RoundRect(box, 7 * s);
         using (var fill = new SolidBrush(theme.Field))
@@ -275,7 +275,7 @@ sealed class Card : Panel
     {
         Graphics g = e.Graphics;
         g.SmoothingMode = SmoothingMode.AntiAlias;
-        float s = DeviceDpi / 96f;
+        float s = Dpi.Of(this) / 96f;
         using var path = Ui.RoundRect(new RectangleF(0.5f, 0.5f, Width - 1.5f, Height - 1.5f), 10 * s);
         using (var fill = new SolidBrush(theme.Card))
         {
@@ -303,8 +303,8 @@ sealed class SettingRow : Panel
 
     public bool First;
 
-    public SettingRow(SettingsTheme theme, string title, string? description, Control? control, bool wide = false)
-        : this(theme, title, description is null ? null : () => description, control, wide)
+    public SettingRow(SettingsTheme theme, string title, string? description, Control? control, bool tall = false)
+        : this(theme, title, description is null ? null : () => description, control, tall)
     {
     }
 
@@ -312,13 +312,13 @@ sealed class SettingRow : Panel
     /// A row whose description is computed each time the row is painted, for
     /// text that follows the state of another control.
     /// </summary>
-    public SettingRow(SettingsTheme theme, string title, Func<string?>? description, Control? control, bool wide = false)
+    public SettingRow(SettingsTheme theme, string title, Func<string?>? description, Control? control, bool tall = false)
     {
         this.theme = theme;
         this.title = title;
         this.description = description;
         this.control = control;
-        this.wide = wide;
+        wide = tall;
         SetStyle(ControlStyles.OptimizedDoubleBuffer | ControlStyles.AllPaintingInWmPaint | ControlStyles.SupportsTransparentBackColor | ControlStyles.ResizeRedraw | ControlStyles.UserPaint, true);
         BackColor = Color.Transparent;
         // Base heights in pixels, left unscaled here. A description adds 14 px to a narrow row and
@@ -341,7 +341,7 @@ sealed class SettingRow : Panel
         }
     }
 
-    private float S => DeviceDpi / 96f;
+    private float S => Dpi.Of(this) / 96f;
     /// <summary>
     /// Created lazily and rebuilt after a font change. A 9 pt font gives about 7.74 pt.
     /// </summary>

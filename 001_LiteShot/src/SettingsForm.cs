@@ -315,7 +315,7 @@ internal sealed class SettingsForm : Form
             // characters, and removes case-insensitive duplicates. For example "a, Bob ,bob, x"
             // becomes just "Bob".
             Settings.RedactKeywords = [.. keywords.Box.Text
-                .Split([','], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
+                .Split([','], StringSplitOptions.RemoveEmptyEntries).Select(k => k.Trim())
                 .Where(k => k.Length >= 2)
                 .Distinct(StringComparer.OrdinalIgnoreCase)];
             // Only saves; host.ApplySettings isn't called for keyword edits.
@@ -381,7 +381,7 @@ internal sealed class SettingsForm : Form
         {
             // Rows with more than six keycaps get a wider field, so the long tool list fits.
             var field = new KeycapLabel(theme, keys) { Width = keys.Length > 6 ? 330 : 240 };
-            rows.Add(new SettingRow(theme, label, null, field));
+            rows.Add(new SettingRow(theme, label, (string?)null, field));
         }
         add(rows);
         return page;
@@ -827,7 +827,7 @@ internal sealed class SettingsForm : Form
                 TextFormatFlags.NoPrefix | TextFormatFlags.WordBreak).Height;
             // Changing Height raises SizeChanged again, but the text width is unchanged, so the
             // second pass sets the same height and stops there.
-            whatsNew.Height = h + whatsNew.Padding.Vertical + (int)(6 * DeviceDpi / 96F);
+            whatsNew.Height = h + whatsNew.Padding.Vertical + (int)(6 * Dpi.Of(this) / 96F);
         }
         whatsNew.SizeChanged += (_, _) => FitWhatsNew();
 
@@ -886,7 +886,7 @@ internal sealed class SettingsForm : Form
         // Saved notes count only when they were saved for the version now running, so notes from
         // an older version are ignored.
         var saved = Settings.NotesVersion == current && !string.IsNullOrWhiteSpace(Settings.Notes)
-            ? Settings.Notes.Trim()
+            ? Settings.Notes!.Trim()
             : null;
 
         // After an install, the text reads like "Updated to 1.2.3 on March 4, 2025.", with any
@@ -931,7 +931,7 @@ internal sealed class SettingsForm : Form
             base.OnLayout(levent);
             // The gap is 8 pixels at 96 DPI and grows with the display scaling, for example 12 at
             // 144 DPI.
-            var gap = (int)(8 * DeviceDpi / 96F);
+            var gap = (int)(8 * Dpi.Of(this) / 96F);
             var right = Width;
             // The last button goes against the right edge, then the layout walks left. At 96 DPI
             // in a 500-pixel row with buttons 100 and 80 wide, they sit at x 312 and 420, and the
@@ -971,7 +971,7 @@ internal sealed class SettingsForm : Form
         protected override void OnPaint(PaintEventArgs e)
         {
             var g = e.Graphics;
-            var dpi = DeviceDpi / 96F;
+            var dpi = Dpi.Of(this) / 96F;
             // The icon is 32 pixels at 96 DPI and scales with the display; at 144 DPI it is 48,
             // and the text starts at 84.
             var s = (int)(32 * dpi);

@@ -274,7 +274,7 @@ internal sealed class TrayApp : ApplicationContext
     {
         // Scales the 16-pixel base size to the menu's DPI: 16 * 144 / 96 = 24 pixels at 144 DPI,
         // and 20 at 120 DPI.
-        int size = (int)Math.Round(16 * menu.DeviceDpi / 96.0);
+        int size = (int)Math.Round(16 * Dpi.Of(menu) / 96.0);
         menu.ImageScalingSize = new Size(size, size);
 
         // High contrast uses the system menu text colour; otherwise the glyph is near-white for
@@ -391,6 +391,10 @@ internal sealed class TrayApp : ApplicationContext
         fullItem.ShortcutKeyDisplayString    = Settings.HotkeyFullScreen == Keys.None ? "" : HotkeyText.Format(Settings.HotkeyFullScreen);
         lastItem.ShortcutKeyDisplayString    = Settings.HotkeyLastRegion == Keys.None ? "" : HotkeyText.Format(Settings.HotkeyLastRegion);
 
+        // A SyncNode server named in the settings (a test server, say) replaces the default one.
+        if (!string.IsNullOrWhiteSpace(Settings.SyncNodeServer))
+            SyncNodeClient.Base = Settings.SyncNodeServer!.Trim().TrimEnd('/');
+
         // The tray tooltip includes the capture hotkey, so it is refreshed here. ScheduleUpdates
         // restarts the timer to follow any changed update options.
         RefreshUpdateState();
@@ -453,23 +457,80 @@ internal sealed class TrayApp : ApplicationContext
 
         var windows = Settings.DetectWindows ? ScreenCapture.GetWindowRects() : new List<Rectangle>();
 
-        Rectangle? initial = null;
-        if (useLastRegion)
-        {
-            var r = Settings.LastRegion;                                  // saved as x, y, width, height
-            // A saved region is reused only if it still fits on the current screens. A region on a
-            // monitor that has since been unplugged falls outside, and the overlay opens with no
-            // initial selection.
-            if (r != null && r.Length == 4)
-            {
-                var rect = new Rectangle(r[0], r[1], r[2], r[3]);
-                if (bounds.Contains(rect)) initial = rect;
-            }
-        }
+        Rectangle? initial = useLastRegion ? LastRegionWithin(bounds) : null;
 
         var o = new CaptureOverlay(this, backdrop, bounds, windows, initial);
         if (scrolling) o.PickForScrolling();
         ShowOverlay(o);
+    }
+
+    /// <summary>The remembered region, or null when none is saved or it doesn't fit in bounds.</summary>
+    internal static Rectangle? LastRegionWithin(Rectangle bounds)
+    {
+        var r = Settings.LastRegion;                                  // saved as x, y, width, height
+        // A saved region is reused only if it still fits on the current screens. A region on a
+        // monitor that has since been unplugged falls outside, and the overlay opens with no
+        // initial selection.
+        if (r != null && r.Length == 4)
+        {
+            var rect = new Rectangle(r[0], r[1], r[2], r[3]);
+            if (bounds.Contains(rect)) return rect;
+        }
+        return null;
+    }
+
+    /// <summary>
+    /// One capture without the tray icon, for "LiteShot capture|last|full"; the process ends with
+    /// it. A leading "--", "-" or "/" and the case are ignored. Under Mono the X11 clipboard
+    /// empties when the process ends; the saved file is what lasts.
+    /// </summary>
+    public static void RunOnce(string mode)
+    {
+        try
+        {
+            switch (mode.TrimStart('-', '/').ToLowerInvariant())
+            {
+                case "capture" or "region": RunOnceArea(useLastRegion: false); break;
+                case "last" or "lastregion": RunOnceArea(useLastRegion: true); break;
+                case "full" or "fullscreen": RunOnceFull(); break;
+                default:
+                    const string usage = "Usage: LiteShot [capture|last|full]";
+                    Console.Error.WriteLine(usage);
+                    Environment.ExitCode = 2;
+                    MessageBox.Show(usage, "LiteShot", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                    break;
+            }
+        }
+        catch (Exception ex)
+        {
+            Program.Log(ex);
+            Environment.ExitCode = 1;
+            MessageBox.Show(ex.Message, "Screenshot failed", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+        }
+    }
+
+    /// <summary>The overlay on a frozen screen, as StartCapture opens it, without a host.</summary>
+    static void RunOnceArea(bool useLastRegion)
+    {
+        var bounds = SystemInformation.VirtualScreen;
+        var backdrop = ScreenCapture.Capture(bounds, Settings.CaptureCursor);
+        var windows = Settings.DetectWindows ? ScreenCapture.GetWindowRects() : new List<Rectangle>();
+        Rectangle? initial = useLastRegion ? LastRegionWithin(bounds) : null;
+        Application.Run(new CaptureOverlay(null, backdrop, bounds, windows, initial));
+    }
+
+    /// <summary>CaptureFullScreen without balloons: a failure reaches RunOnce.</summary>
+    static void RunOnceFull()
+    {
+        using var shot = ScreenCapture.Capture(SystemInformation.VirtualScreen, Settings.CaptureCursor);
+        if (Settings.HidePersonalInfo)
+        {
+            var keywords = Settings.RedactKeywords.ToList();
+            // If blurring fails, the screenshot is neither saved nor copied.
+            Task.Run(() => PersonalInfo.BlurAsync(shot, keywords)).GetAwaiter().GetResult();
+        }
+        ImageOutput.SaveToFolder(shot);
+        ImageOutput.CopyToClipboard(shot);
     }
 
     void ShowOverlay(CaptureOverlay o)
@@ -815,12 +876,14 @@ internal sealed class TrayApp : ApplicationContext
 
     // -------------------------------------------------------------- updates
 
-    string TrayText()
+    internal static string TrayText()
     {
         string text = Settings.HotkeyCapture == Keys.None
             ? "LiteShot" : $"LiteShot — {HotkeyText.Format(Settings.HotkeyCapture)} to capture";
         // Appends a note when Updater.Newer holds a version.
-        return Updater.Newer == null ? text : text + " · update available";
+        if (Updater.Newer != null) text += " · update available";
+        // NotifyIcon.Text throws at 64 characters or more.
+        return text.Length < 64 ? text : text[..62] + "…";
     }
 
     /// <summary>Keeps the update item, the tray tooltip and the settings panel agreeing.</summary>

@@ -219,15 +219,19 @@ internal static class Updater
             throw new UpdateException("The update server sent something LiteShot doesn't understand.");
         }
 
-        using var ecdsa = ECDsa.Create();
         // A key passed in overrides the embedded one; with neither, this throws before any
-        // verification.
-        ecdsa.ImportFromPem(publicKeyPem ?? PublicKeyPem
-            ?? throw new UpdateException("This build has no update signing key."));
+        // verification. BouncyCastle does the ECDSA, which Mono doesn't implement.
+        var pem = publicKeyPem ?? PublicKeyPem
+            ?? throw new UpdateException("This build has no update signing key.");
+        var key = (Org.BouncyCastle.Crypto.AsymmetricKeyParameter)new Org.BouncyCastle.OpenSsl.PemReader(new StringReader(pem)).ReadObject();
         // The signature covers the exact UTF-8 bytes of the payload string and is checked before
-        // that string is parsed, so changing any byte fails; this overload expects the IEEE P1363
+        // that string is parsed, so changing any byte fails; PLAIN-ECDSA expects the IEEE P1363
         // (r||s) signature format.
-        if (!ecdsa.VerifyData(Encoding.UTF8.GetBytes(inner), signature, HashAlgorithmName.SHA256))
+        var verifier = Org.BouncyCastle.Security.SignerUtilities.GetSigner("SHA-256withPLAIN-ECDSA");
+        verifier.Init(false, key);
+        var data = Encoding.UTF8.GetBytes(inner);
+        verifier.BlockUpdate(data, 0, data.Length);
+        if (!verifier.VerifySignature(signature))
             throw new UpdateException("The update isn't signed by Cydarel, so it wasn't installed.");
 
         try
@@ -278,14 +282,14 @@ internal static class Updater
     // Which install LiteShot was run from. A copy running from the installer's folder is updated with
     // the MSI; any other copy is portable and updates itself as one exe.
     private static string InstallFolder => Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), @"Programs\LiteShot");
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Programs", "LiteShot");
 
     /// <summary>
     /// Each release gets its own subfolder named by its three-part version, e.g. Updates\2.1.0,
     /// which CleanUp later prunes by that name.
     /// </summary>
     private static string UpdatesFolder => Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), @"LiteShot\Updates");
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "LiteShot", "Updates");
 
     /// <summary>
     /// Allows 1 to 100 letters, digits, dots, underscores or hyphens, so names like "a/b" and
@@ -349,8 +353,8 @@ internal static class Updater
 
             using var hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
             long total = 0;
-            await using (var source = await response.Content.ReadAsStreamAsync(ct))
-            await using (var target = File.Create(part))
+            using (var source = await response.Content.ReadAsStreamAsync(ct))
+            using (var target = File.Create(part))
             {
                 var buffer = new byte[81920];
                 // Loops until ReadAsync returns 0 at end of stream, binding each positive count to
@@ -387,7 +391,7 @@ internal static class Updater
 
     private static async Task<string> Sha256Async(string path, CancellationToken ct)
     {
-        await using var stream = File.OpenRead(path);
+        using var stream = File.OpenRead(path);
         return Convert.ToHexString(await SHA256.HashDataAsync(stream, ct)).ToLowerInvariant();
     }
 

@@ -9,10 +9,7 @@
  * prompts.
  */
 using System.Drawing.Drawing2D;
-using LiteShot.Capture;
 using LiteShot.Core;
-using LiteShot.Storage;
-using LiteShot.Upload;
 
 namespace LiteShot.Overlay;
 
@@ -295,6 +292,19 @@ internal sealed partial class CaptureOverlay : Form
         HideTooltip();
         var menu = NewMenu();
         var current = StyleSource.FamilyName;
+        // A family shown in its own letters, checked when it is the one in use; a family GDI+
+        // refuses keeps the menu's font.
+        ToolStripMenuItem FontPick(string family, string? label)
+        {
+            var item = new ToolStripMenuItem(label ?? family, null, (_, _) => ApplyTextStyle(x => x.FamilyName = family))
+            {
+                Checked = string.Equals(family, current, StringComparison.OrdinalIgnoreCase),
+                Padding = new Padding(2, 3, 2, 3)
+            };
+            try { item.Font = new Font(FontRegistry.Resolve(family), menu.Font.Size); }
+            catch (ArgumentException) { }
+            return item;
+        }
 
         menu.Items.Add(Header("Built in"));
         // Built-in choices whose family is not available are left out rather than shown greyed.
@@ -325,7 +335,7 @@ internal sealed partial class CaptureOverlay : Form
             // once.
             all.DropDown.SuspendLayout();
             all.DropDownItems.Clear();
-            foreach (var family in FontRegistry.AllFamilies) all.DropDownItems.Add(FontPick(family, null));
+            foreach (var family in FontRegistry.InstalledFamilies) all.DropDownItems.Add(FontPick(family, null));
             all.DropDown.ResumeLayout();
         };
         menu.Items.Add(all);

@@ -97,7 +97,7 @@ internal sealed partial class CaptureOverlay
         flashAnchor = anchor;
         flashTimer.Interval = 2600;
         // Restored when the flash ends, wherever the flash came from.
-        flashTimer.Tick += OnFlashEnded;
+        flashTimer.Tick += ResetFlashInterval;
     }
 
     private void StartScrollCapture()
@@ -203,7 +203,7 @@ internal sealed partial class CaptureOverlay
         // while unscrolled.
         if (m.Msg >= WM_MOUSEFIRST && m.Msg <= WM_XBUTTONDBLCLK && m.Msg != WM_MOUSEWHEEL && scrollY != 0)
         {
-            long lp = m.LParam;
+            long lp = (long)m.LParam;
             int x = (short)(lp & 0xFFFF);
             int y = (short)((lp >> 16) & 0xFFFF) + scrollY;
             // x is masked to its low word so a negative x doesn't spill sign bits into the y half.
@@ -252,16 +252,12 @@ internal sealed partial class CaptureOverlay
             // keeps painting underneath.
             tiles.Add((shot.Clone(new Rectangle(area.X, ty, area.Width, h), shot.PixelFormat), ty));
             if (ty + h >= area.Bottom) break;
-            ty += 2760;
+            ty += PageTile - PageTileOverlap;
         }
 
-        // FindAsync gets each tile with its page Y, the tile height, and an overlap margin widened
-        // by PersonalInfo.MaxValueLength.
-        return Task.Run(() => PersonalInfo.FindAsync(tiles,
-            keywords,
-            PersonalInfo.Source.Unknown,
-            PageTile,
-            PageTileOverlap + PersonalInfo.MaxValueLength));
+        // AccumulateAsync scans the tiles in turn, moves each hit to page coordinates, drops the
+        // duplicates the overlaps find twice, and disposes the tiles.
+        return Task.Run(() => AccumulateAsync(tiles, keywords.ToArray(), area));
     }
     #endregion
 

@@ -27,19 +27,19 @@ internal sealed partial class CaptureOverlay : Form
     /// </summary>
     private Toolbar BuildToolsBar() => new Toolbar(vertical: true)
         .Group(
-            ml(Tool.Pen, "Pen", "P", Icons.Pen, null),
-            ml(Tool.Line, "Line", "L", Icons.Line, null),
-            ml(Tool.Arrow, "Arrow", "A", Icons.Arrow, null),
-            ml(Tool.Rect, "Rectangle", "R", Icons.Rect, null),
-            ml(Tool.Ellipse, "Ellipse", "E", Icons.Ellipse, null),
-            ml(Tool.Marker, "Marker", "M", Icons.Marker, null),
-            ml(Tool.Text, "Text", "T", Icons.Text, null),
-            ml(Tool.Counter, "Step number", "N", Icons.Counter, "Number"))
+            ToolChoiceButton(Tool.Pen, "Pen", "P", Icons.Pen, null),
+            ToolChoiceButton(Tool.Line, "Line", "L", Icons.Line, null),
+            ToolChoiceButton(Tool.Arrow, "Arrow", "A", Icons.Arrow, null),
+            ToolChoiceButton(Tool.Rect, "Rectangle", "R", Icons.Rect, null),
+            ToolChoiceButton(Tool.Ellipse, "Ellipse", "E", Icons.Ellipse, null),
+            ToolChoiceButton(Tool.Marker, "Marker", "M", Icons.Marker, null),
+            ToolChoiceButton(Tool.Text, "Text", "T", Icons.Text, null),
+            ToolChoiceButton(Tool.Counter, "Step number", "N", Icons.Counter, "Number"))
         .Group(
             hidePersonalButton = new ToolButton { Tip = "Hide personal info", Label = "Hide info", Shortcut = "H", Glyph = Icons.HidePersonal,
                 OnClick = ToggleHidePersonal, IsActive = () => HidingPersonal },
-            ml(Tool.Pixelate, "Pixelate", "B", Icons.Pixelate, null),
-            ml(Tool.BlurBrush, "Blur brush · FacePrivacy.ai", "U", Icons.BlurBrush, null),
+            ToolChoiceButton(Tool.Pixelate, "Pixelate", "B", Icons.Pixelate, null),
+            ToolChoiceButton(Tool.BlurBrush, "Blur brush · FacePrivacy.ai", "U", Icons.BlurBrush, null),
             blurFacesButton = new ToolButton { Tip = "Blur faces · Shield blur by FacePrivacy.ai", Shortcut = "F", Glyph = Icons.FaceBlur,
                 OnClick = BlurFaces, IsActive = () => findingFaces })
         .Group(
@@ -53,21 +53,21 @@ internal sealed partial class CaptureOverlay : Form
     /// LayoutFind and are repainted when find opens or closes.
     /// </summary>
     private Toolbar BuildActionsBar() => new Toolbar(vertical: false)
-        .Group(scrollButton = mq("Scrolling capture", "S", Icons.ScrollCapture, StartScrollCapture, "Scroll"))
-        .Group(mq("Upload and copy link", "Ctrl+D", Icons.Upload, () => DoUpload(UploadKind.Link), "Upload"),
-               shareButton = mq("Share", null, Icons.Share, ShowShareMenu),
-               mq("Search similar images", "Ctrl+K", Icons.Search, () => DoUpload(UploadKind.Search), "Search"),
-               mq("Print", "Ctrl+P", Icons.Print, DoPrint))
-        .Group(aiEditButton = mq("Edit with AI", "SyncNode", Icons.Sparkles, () => OpenAiPrompt(AiKind.Edit), "AI edit"),
-               aiVideoButton = mq("Make a video", "SyncNode", Icons.Video, () => OpenAiPrompt(AiKind.Video), "Video"),
-               mq("Ask AI about it", "Ctrl+Shift+A", Icons.AskAi, AskAi, "Ask AI"))
-        .Group(mq("Pin to screen", "Ctrl+T", Icons.Pin, DoPin, "Pin"),
-               mq("Copy text (OCR)", "Ctrl+Shift+C", Icons.Ocr, DoOcr, "Copy text"),
+        .Group(scrollButton = ActionButton("Scrolling capture", "S", Icons.ScrollCapture, StartScrollCapture, "Scroll"))
+        .Group(ActionButton("Upload and copy link", "Ctrl+D", Icons.Upload, () => DoUpload(UploadKind.Link), "Upload"),
+               shareButton = ActionButton("Share", null, Icons.Share, ShowShareMenu),
+               ActionButton("Search similar images", "Ctrl+K", Icons.Search, () => DoUpload(UploadKind.Search), "Search"),
+               ActionButton("Print", "Ctrl+P", Icons.Print, DoPrint))
+        .Group(aiEditButton = ActionButton("Edit with AI", "SyncNode", Icons.Sparkles, () => OpenAiPrompt(AiKind.Edit), "AI edit"),
+               aiVideoButton = ActionButton("Make a video", "SyncNode", Icons.Video, () => OpenAiPrompt(AiKind.Video), "Video"),
+               ActionButton("Ask AI about it", "Ctrl+Shift+A", Icons.AskAi, AskAi, "Ask AI"))
+        .Group(ActionButton("Pin to screen", "Ctrl+T", Icons.Pin, DoPin, "Pin"),
+               ActionButton("Copy text (OCR)", "Ctrl+Shift+C", Icons.Ocr, DoOcr, "Copy text"),
                findButton = new ToolButton { Tip = "Find on screen", Label = "Find", Shortcut = "Ctrl+F", Glyph = Icons.FindText,
                    OnClick = ToggleFind, IsActive = () => findOpen })
-        .Group(mq("Copy", "Ctrl+C", Icons.Copy, DoCopy),
-               mq("Save", "Ctrl+S", Icons.Save, DoSave))
-        .Group(mq("Close", "Esc", Icons.Close, CloseOverlay));
+        .Group(ActionButton("Copy", "Ctrl+C", Icons.Copy, DoCopy),
+               ActionButton("Save", "Ctrl+S", Icons.Save, DoSave))
+        .Group(ActionButton("Close", "Esc", Icons.Close, CloseOverlay));
 
     // Repaints the Undo and Redo buttons after the history changes
     private void InvalidateUndoButtons()
@@ -175,8 +175,9 @@ internal sealed partial class CaptureOverlay : Form
             selectedShape.Color = c;
             InvalidateRect(selectedShape.Bounds, Px(8f));
         }
-        // The colour button paints the current colour, so it needs a repaint.
+        // The colour buttons paint the current colour, so they need a repaint.
         InvalidateRect(colorButton.Bounds, 3);
+        if (textColorButton != null) InvalidateRect(textColorButton.Bounds, 3);
     }
 
     // --- drawing ------------------------------------------------------------
@@ -585,12 +586,11 @@ internal sealed partial class CaptureOverlay : Form
         {
             // Scan results are relative to the scanned area; move them onto the form.
             RectangleF Screen(RectangleF r) => new(
-                r.X + findScanArea.X - VirtualScreen.X,
-                r.Y + findScanArea.Y - VirtualScreen.Y,
+                r.X + findScanArea.X,
+                r.Y + findScanArea.Y,
                 r.Width, r.Height);
-            // Each word rectangle is shifted by the scanned area's origin, then by minus the
-            // VirtualScreen origin: a word at (5,5) in an area at (200,100), with VirtualScreen at
-            // (-1920,0), lands at (2125,105).
+            // Each word rectangle is shifted by the scanned area's origin, which is already in form
+            // coordinates: a word at (5,5) in an area at (200,100) lands at (205,105).
             hits = TextFinder.Find(scan.Result, query).Select(Screen).ToList();
             // Nothing word-for-word: fall back to related matches rather than going silent
             if (hits.Count == 0)
@@ -677,7 +677,7 @@ internal sealed partial class CaptureOverlay : Form
             else { s.Points.Add(new PointF(from, y)); s.Points.Add(new PointF(to, y)); }
             return (Annotation)s;
         }).ToList();
-        AddShapes(marks, flash: false);
+        AddShapes(marks);
         // The bar closes after the marks are added, which clears the outlines.
         CloseFind();
         ShowFlash(marks.Count == 1 ? "Highlighted 1 match" : $"Highlighted {marks.Count} matches");

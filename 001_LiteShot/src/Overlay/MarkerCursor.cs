@@ -32,7 +32,11 @@ internal static class MarkerCursor
         if (Made.TryGetValue(key, out var cursor)) return cursor;
         using var picture = Render(color, size);
         // At size 48 the tip maps to (5.25, 42.75), which rounds to hotspot (5, 43).
-        cursor = FromBitmap(picture, Point.Round(new PointF(Tip.X * size / Grid, Tip.Y * size / Grid)));
+        // Without the Windows icon calls (or when GetHicon fails) the cross stands in, cached too.
+        try { cursor = FromBitmap(picture, Point.Round(new PointF(Tip.X * size / Grid, Tip.Y * size / Grid))); }
+        catch (Exception e) when (e is DllNotFoundException or EntryPointNotFoundException
+                                      or System.Runtime.InteropServices.ExternalException)
+        { cursor = Cursors.Cross; }
         Made[key] = cursor;
         return cursor;
     }

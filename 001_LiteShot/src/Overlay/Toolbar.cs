@@ -54,9 +54,9 @@ internal sealed class Toolbar
 
     private SizeF[] Cells(float s)
     {
-        // The cache is reused only while it is non-empty and both the label font reference and the
-        // scale match the last call.
-        if (cells.Length > 0 && cellsFont == LabelFont && cellsScale == s) return cells;
+        // The cache is reused only while it is non-empty, holds a cell for every button, and both
+        // the label font reference and the scale match the last call.
+        if (cells.Length > 0 && cells.Length == Buttons.Count() && cellsFont == LabelFont && cellsScale == s) return cells;
         var all = Buttons.ToList();
         if (LabelFont == null)
             cells = all.Select(b => new SizeF(Vertical ? ButtonSize : b.Width, ButtonSize)).ToArray();
