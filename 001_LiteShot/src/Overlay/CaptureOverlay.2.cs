@@ -535,7 +535,7 @@ internal sealed partial class CaptureOverlay : Form
     /// <summary>
     /// Built without IsActive, unlike ToolChoiceButton, for one-shot commands.
     /// </summary>
-    internal static ToolButton ActionButton(string tip, string key, Icons.Glyph glyph, Action click, string? label = null) =>
+    internal static ToolButton ActionButton(string tip, string? key, Icons.Glyph glyph, Action click, string? label = null) =>
         new()
         {
             Tip = tip,

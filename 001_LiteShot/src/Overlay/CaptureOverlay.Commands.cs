@@ -33,9 +33,8 @@ internal sealed partial class CaptureOverlay
             case Keys.Control | Keys.A: SelectAll(); return true;
             case Keys.Control | Keys.F: OpenFind(); return true;
             case Keys.Delete or Keys.Back: DeleteSelectedShape(); return true;
-            case Keys.C when AppSettings.Current.ShowMagnifier && (!hasSel || drag is DragMode.NewSelection or DragMode.Resize):
+            case Keys.C when ShowMagnifier:
                 // The colour under the magnifier's crosshair, as the loupe shows it.
-                if (!client.Contains(mouse)) return true;
                 Color c = shot.GetPixel(mouse.X, mouse.Y);
                 string hex = $"#{c.R:X2}{c.G:X2}{c.B:X2}";
                 Clipboard.SetText(hex);

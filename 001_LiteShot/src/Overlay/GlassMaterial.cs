@@ -83,31 +83,50 @@ internal sealed class GlassMaterial : IDisposable
         using (var g = Graphics.FromImage(small))
         using (var ia = new ImageAttributes())
         {
-            // 1.5× 饱和，补偿盒模糊造成的去饱和
-            ia.SetColorMatrix(Vibrancy(1.5f, brightness));
             ia.SetWrapMode(WrapMode.TileFlipXY);
             g.InterpolationMode = InterpolationMode.HighQualityBilinear;
             g.PixelOffsetMode = PixelOffsetMode.HighQuality;
             g.DrawImage(shot, new Rectangle(0, 0, sw, sh), 0, 0, shot.Width, shot.Height, GraphicsUnit.Pixel, ia);
         }
+        // 1.5× 饱和，补偿盒模糊造成的去饱和
+        Vibrancy(small, 1.5f, brightness);
         // Two passes of radius 2 turn the 5-wide box into a 9-wide triangular kernel, which is
         // smoother than one wide box.
         BoxBlur(small, 2); BoxBlur(small, 2);
         return small;
     }
 
-    /// <summary>饱和度 saturation 与亮度系数 k 合成的 ColorMatrix（按 Rec.709 亮度权重）。</summary>
-    private static ColorMatrix Vibrancy(float saturation, float k)
+    /// <summary>饱和度 saturation 与亮度系数 k 合成的颜色矩阵（按 Rec.709 亮度权重），逐像素作用并截断到 0..255。</summary>
+    /// <remarks>
+    /// Applied here rather than as an ImageAttributes ColorMatrix: libgdiplus wraps results below 0
+    /// instead of clamping them, which turns warm colours purple. The pixels are opaque, so their
+    /// premultiplied values are the plain ones.
+    /// </remarks>
+    private static unsafe void Vibrancy(Bitmap bmp, float saturation, float k)
     {
         // With these weights a grey input (R = G = B = v) comes out as v·(a+b+c+saturation)·k =
         // v·k, so greys only change brightness while colours are pushed apart. With saturation 1,
         // a, b and c are zero and the matrix just scales by k.
         const float r = 0.2126f, g = 0.7152f, bw = 0.0722f;
         var a = (1 - saturation) * r; var b = (1 - saturation) * g; var c = (1 - saturation) * bw;
-        return new ColorMatrix([[(a + saturation) * k, a * k, a * k, 0, 0],
-                                [b * k, (b + saturation) * k, b * k, 0, 0],
-                                [c * k, c * k, (c + saturation) * k, 0, 0],
-                                [0, 0, 0, 1, 0], [0, 0, 0, 0, 1]]);
+        var data = bmp.LockBits(new Rectangle(0, 0, bmp.Width, bmp.Height),
+            ImageLockMode.ReadWrite, PixelFormat.Format32bppPArgb);
+        try
+        {
+            for (var y = 0; y < bmp.Height; y++)
+            {
+                var p = (byte*)data.Scan0 + (y * data.Stride);
+                for (var x = 0; x < bmp.Width; x++, p += 4)
+                {
+                    // Bytes are B, G, R, A.
+                    float bl = p[0], gr = p[1], rd = p[2];
+                    p[2] = (byte)Math.Clamp(((a + saturation) * rd + b * gr + c * bl) * k, 0, 255);
+                    p[1] = (byte)Math.Clamp((a * rd + (b + saturation) * gr + c * bl) * k, 0, 255);
+                    p[0] = (byte)Math.Clamp((a * rd + b * gr + (c + saturation) * bl) * k, 0, 255);
+                }
+            }
+        }
+        finally { bmp.UnlockBits(data); }
     }
 
     private static byte[] Pixels(Bitmap bmp)

@@ -1,0 +1,242 @@
+using System.Drawing.Imaging;
+using System.Reflection;
+using System.Runtime.ExceptionServices;
+using System.Runtime.InteropServices;
+using System.Windows.Forms;
+using LiteShot.Overlay;
+
+namespace LiteShot.Tests;
+
+/// <summary>
+/// The capture overlay's commands, run on a real overlay (no tray app) over a gradient made here:
+/// each pixel's red is its x, green its y, so a crop shows where it came from. The overlay's
+/// members are private, so the tests reach them by name. Settings the tests change, and the
+/// settings file the overlay saves, are put back afterwards.
+/// </summary>
+public class OverlayCommandsTests : IDisposable
+{
+    const BindingFlags Any = BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public;
+    static readonly Rectangle Sel = new(40, 30, 200, 150);
+
+    readonly string settingsFile = Path.Combine(AppSettings.Directory, "settings.json");
+    readonly byte[]? settingsBytes;
+    readonly string folder = Path.Combine(Path.GetTempPath(), "liteshot-overlay-" + Guid.NewGuid().ToString("N"));
+    readonly (string, bool, bool, string, List<string>, List<string>, int, Dictionary<string, float>) saved;
+
+    public OverlayCommandsTests()
+    {
+        settingsBytes = File.Exists(settingsFile) ? File.ReadAllBytes(settingsFile) : null;
+        var s = AppSettings.Current;
+        saved = (s.SaveFolder, s.AutoSaveCopies, s.AskWhereToSave, s.ImageFormat, s.AiEditPrompts, s.AiVideoPrompts,
+                 s.AnnotationColor, new Dictionary<string, float>(s.ToolSizes ?? new()));
+        Directory.CreateDirectory(folder);
+        s.SaveFolder = folder;
+        s.ImageFormat = "png";
+        s.AutoSaveCopies = false;
+    }
+
+    public void Dispose()
+    {
+        var s = AppSettings.Current;
+        (s.SaveFolder, s.AutoSaveCopies, s.AskWhereToSave, s.ImageFormat, s.AiEditPrompts, s.AiVideoPrompts,
+         s.AnnotationColor, s.ToolSizes) = saved;
+        if (settingsBytes != null) File.WriteAllBytes(settingsFile, settingsBytes);
+        else if (File.Exists(settingsFile)) File.Delete(settingsFile);
+        Directory.Delete(folder, true);
+    }
+
+    // --- helpers ------------------------------------------------------------------
+
+    /// <summary>Forms and the clipboard want a single-threaded apartment.</summary>
+    static void Sta(Action body)
+    {
+        Exception? error = null;
+        var thread = new Thread(() => { try { body(); } catch (Exception e) { error = e; } });
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+        thread.Join();
+        if (error != null) ExceptionDispatchInfo.Capture(error).Throw();
+    }
+
+    static int Source(int x, int y) => Color.FromArgb(x & 255, y & 255, 128).ToArgb();
+
+    static Bitmap Gradient(int w, int h)
+    {
+        var bmp = new Bitmap(w, h, PixelFormat.Format32bppArgb);
+        var data = bmp.LockBits(new Rectangle(0, 0, w, h), ImageLockMode.WriteOnly, PixelFormat.Format32bppArgb);
+        var px = new int[w * h];
+        for (int y = 0; y < h; y++)
+            for (int x = 0; x < w; x++) px[y * w + x] = Source(x, y);
+        for (int y = 0; y < h; y++) Marshal.Copy(px, y * w, data.Scan0 + y * data.Stride, w);
+        bmp.UnlockBits(data);
+        return bmp;
+    }
+
+    static CaptureOverlay Open(Rectangle? initial) =>
+        new(null, Gradient(320, 240), new Rectangle(0, 0, 320, 240), [], initial);
+
+    static object? Call(object? o, string name, params object?[] args)
+    {
+        var m = typeof(CaptureOverlay).GetMethod(name, Any) ?? throw new MissingMethodException(name);
+        try { return m.Invoke(o, args); }
+        catch (TargetInvocationException e) { ExceptionDispatchInfo.Capture(e.InnerException!).Throw(); throw; }
+    }
+
+    static T Field<T>(object o, string name) => (T)typeof(CaptureOverlay).GetField(name, Any)!.GetValue(o)!;
+
+    static bool Key(CaptureOverlay o, Keys k) => (bool)Call(o, "HandleShortcut", k)!;
+
+    static void Mouse(CaptureOverlay o, string handler, int x, int y) =>
+        Call(o, handler, new MouseEventArgs(MouseButtons.Left, 1, x, y, 0));
+
+    // --- tests --------------------------------------------------------------------
+
+    [Fact]
+    public void HandleShortcut_RoutesToolKeysUndoRedoDeleteAndEscape() => Sta(() =>
+    {
+        using (var bare = Open(null))
+        {
+            // Tool keys act on a selection; without one they pass on.
+            Assert.False(Key(bare, Keys.P));
+            Assert.Equal(Tool.None, Field<Tool>(bare, "tool"));
+        }
+
+        using var o = Open(Sel);
+        var shapes = Field<List<Annotation>>(o, "shapes");
+        Assert.True(Key(o, Keys.R));
+        Assert.Equal(Tool.Rect, Field<Tool>(o, "tool"));
+        Mouse(o, "OnMouseDown", 60, 50);
+        Mouse(o, "OnMouseMove", 120, 100);
+        Mouse(o, "OnMouseUp", 120, 100);
+        Assert.IsType<RectShape>(Assert.Single(shapes));
+
+        Assert.True(Key(o, Keys.Control | Keys.Z));
+        Assert.Empty(shapes);
+        Assert.True(Key(o, Keys.Control | Keys.Y));
+        var rect = Assert.Single(shapes);
+
+        // The same key again leaves no tool, so a click on the outline selects the shape.
+        Assert.True(Key(o, Keys.R));
+        Assert.Equal(Tool.None, Field<Tool>(o, "tool"));
+        Mouse(o, "OnMouseDown", 60, 75);
+        Mouse(o, "OnMouseUp", 60, 75);
+        Assert.Same(rect, Field<Annotation?>(o, "selectedShape"));
+        Assert.True(Key(o, Keys.Delete));
+        Assert.Empty(shapes);
+        Assert.True(Key(o, Keys.Control | Keys.Z));
+        Assert.Single(shapes);
+
+        Assert.True(Key(o, Keys.Escape));
+        Assert.True(Field<bool>(o, "closing"));
+    });
+
+    [Fact]
+    public void RenderSelection_IsTheCropWithTheShapesAndNoChrome() => Sta(() =>
+    {
+        using var o = Open(Sel);
+        Field<List<Annotation>>(o, "shapes").Add(new RectShape
+        {
+            A = new PointF(60, 50), B = new PointF(120, 100), Color = Color.FromArgb(255, 0, 0), Size = 4
+        });
+        using var img = (Bitmap)Call(o, "RenderSelection")!;
+
+        Assert.Equal(Sel.Size, img.Size);
+        // Corners (where the frame and handles are painted on screen), inside and beside the
+        // rectangle: the capture as it was.
+        foreach (var (x, y) in new[] { (0, 0), (199, 0), (0, 149), (199, 149), (100, 75), (40, 40) })
+            Assert.Equal(Source(x + Sel.X, y + Sel.Y), img.GetPixel(x, y).ToArgb());
+        var edge = img.GetPixel(60 - Sel.X, 75 - Sel.Y);
+        Assert.True(edge.R > 200 && edge.G < 60 && edge.B < 60, $"the rectangle's edge is {edge}");
+    });
+
+    [Fact]
+    public void DoCopy_PutsTheSelectionOnTheClipboardAndAutoSavesIt() => Sta(() =>
+    {
+        AppSettings.Current.AutoSaveCopies = true;
+        using var o = Open(Sel);
+        Call(o, "DoCopy");
+        Assert.True(Field<bool>(o, "closing"));
+
+        var png = (Stream)Clipboard.GetDataObject()!.GetData("PNG")!;
+        png.Position = 0;
+        using (var copied = new Bitmap(png))
+        {
+            Assert.Equal(Sel.Size, copied.Size);
+            Assert.Equal(Source(Sel.X, Sel.Y), copied.GetPixel(0, 0).ToArgb());
+        }
+        using var file = new Bitmap(Assert.Single(Directory.GetFiles(folder)));
+        Assert.Equal(Sel.Size, file.Size);
+    });
+
+    [Fact]
+    public void DoSave_WritesTheSelectionToTheFolderAndCloses() => Sta(() =>
+    {
+        AppSettings.Current.AskWhereToSave = false;
+        using var o = Open(Sel);
+        Call(o, "DoSave");
+        Assert.True(Field<bool>(o, "closing"));
+        string path = Assert.Single(Directory.GetFiles(folder));
+        Assert.EndsWith(".png", path);
+        using var file = new Bitmap(path);
+        Assert.Equal(Sel.Size, file.Size);
+        Assert.Equal(Source(Sel.X + 199, Sel.Y + 149), file.GetPixel(199, 149).ToArgb());
+    });
+
+    [Fact]
+    public void SizeModel_FivePresetsInRangeTextStepsByFourAndEveryShapeHasATool()
+    {
+        foreach (Tool t in Enum.GetValues(typeof(Tool)))
+        {
+            if (t == Tool.None) continue;
+            var presets = (float[])Call(null, "SizePresets", t)!;
+            var (min, max, _) = ((float, float, float))Call(null, "SizeRange", t)!;
+            Assert.Equal(5, presets.Length);
+            Assert.Equal(presets.OrderBy(p => p).Distinct(), presets);
+            Assert.All(presets, p => Assert.InRange(p, min, max));
+        }
+        Assert.Equal((12f, 128f, 4f), ((float, float, float))Call(null, "SizeRange", Tool.Text)!);
+
+        // ToolOf keys the sizes table, which has no None.
+        Annotation[] every =
+        [
+            new StrokeShape(), new LineShape(), new ArrowShape(), new RectShape(), new EllipseShape(), new TextShape(),
+            new CounterShape(), new PixelateShape(), new BlurBrushShape(),
+        ];
+        Assert.All(every, a => Assert.NotEqual(Tool.None, (Tool)Call(null, "ToolOf", a)!));
+        Assert.Equal(Tool.Marker, (Tool)Call(null, "ToolOf", new StrokeShape { Highlighter = true })!);
+        Assert.Equal(Tool.Pixelate, (Tool)Call(null, "ToolOf", new BlurShape { Auto = true })!);
+    }
+
+    [Fact]
+    public void AiPrompt_RunPutsThePromptFirstOnceIgnoringCaseAndKeepsEight() => Sta(() =>
+    {
+        var s = AppSettings.Current;
+        s.AiEditPrompts = Enumerable.Range(1, 8).Select(i => "prompt " + i).ToList();
+        s.AiEditPrompts[4] = "make it blue";
+        s.AiVideoPrompts = null!;   // as a settings file holding null reads
+        using var o = Open(Sel);
+        Call(o, "OpenAiPrompt", AiKind.Edit);
+        var box = Field<TextBox>(o, "aiBox");
+
+        box.Text = "   ";
+        Assert.True((bool)Call(o, "HandleAiKey", Keys.Enter)!);
+        Assert.Equal("prompt 1", s.AiEditPrompts[0]);
+
+        box.Text = "  Make it BLUE ";
+        Call(o, "HandleAiKey", Keys.Enter);
+        Assert.Equal(new[] { "Make it BLUE", "prompt 1", "prompt 2", "prompt 3", "prompt 4", "prompt 6", "prompt 7", "prompt 8" },
+            s.AiEditPrompts);
+
+        box.Text = "brand new";
+        Call(o, "HandleAiKey", Keys.Enter);
+        Assert.Equal(8, s.AiEditPrompts.Count);
+        Assert.Equal(new[] { "brand new", "Make it BLUE" }, s.AiEditPrompts.Take(2));
+        Assert.DoesNotContain("prompt 8", s.AiEditPrompts);
+
+        Call(o, "CloseAiPrompt");
+        Call(o, "OpenAiPrompt", AiKind.Video);
+        box.Text = "wave";
+        Call(o, "HandleAiKey", Keys.Enter);
+        Assert.Equal(new[] { "wave" }, s.AiVideoPrompts);
+    });
+}
