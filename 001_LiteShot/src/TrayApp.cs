@@ -314,7 +314,7 @@ internal sealed class TrayApp : ApplicationContext
     {
         // Clear alone removes items without disposing them, so the old items and their submenus
         // are disposed first.
-        foreach (ToolStripItem item in recentItem.DropDownItems) item.Dispose();
+        foreach (var item in recentItem.DropDownItems.Cast<ToolStripItem>().ToArray()) item.Dispose();
         recentItem.DropDownItems.Clear();
 
         // Drop expired uploads, so links that no longer work don't pile up.
