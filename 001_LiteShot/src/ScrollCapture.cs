@@ -24,6 +24,9 @@ internal static class ScrollCapture
     /// <param name="area">The area to scroll and capture, in screen coordinates.</param>
     public static async Task<Result> RunAsync(Rectangle area)
     {
+        // The overlay that picked the area has just closed; where windows leave the screen only
+        // once the message loop runs (X11 under Mono), reading it at once would catch the overlay.
+        await Task.Delay(SettleTimeout);
         var backdrop = ScreenCapture.Capture(SystemInformation.VirtualScreen, false);
         var stitcher = new ScrollStitcher();
         Bitmap? prev = null;
