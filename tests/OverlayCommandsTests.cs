@@ -1,9 +1,6 @@
-using System.Drawing.Imaging;
-using System.Reflection;
-using System.Runtime.ExceptionServices;
-using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using LiteShot.Overlay;
+using static LiteShot.Tests.TestSupport;
 
 namespace LiteShot.Tests;
 
@@ -15,17 +12,14 @@ namespace LiteShot.Tests;
 /// </summary>
 public class OverlayCommandsTests : IDisposable
 {
-    const BindingFlags Any = BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public;
     static readonly Rectangle Sel = new(40, 30, 200, 150);
 
-    readonly string settingsFile = Path.Combine(AppSettings.Directory, "settings.json");
-    readonly byte[]? settingsBytes;
+    readonly SettingsFileBackup settingsFile = new();
     readonly string folder = Path.Combine(Path.GetTempPath(), "liteshot-overlay-" + Guid.NewGuid().ToString("N"));
     readonly (string, bool, bool, string, List<string>, List<string>, int, Dictionary<string, float>) saved;
 
     public OverlayCommandsTests()
     {
-        settingsBytes = File.Exists(settingsFile) ? File.ReadAllBytes(settingsFile) : null;
         var s = AppSettings.Current;
         saved = (s.SaveFolder, s.AutoSaveCopies, s.AskWhereToSave, s.ImageFormat, s.AiEditPrompts, s.AiVideoPrompts,
                  s.AnnotationColor, new Dictionary<string, float>(s.ToolSizes ?? new()));
@@ -40,54 +34,16 @@ public class OverlayCommandsTests : IDisposable
         var s = AppSettings.Current;
         (s.SaveFolder, s.AutoSaveCopies, s.AskWhereToSave, s.ImageFormat, s.AiEditPrompts, s.AiVideoPrompts,
          s.AnnotationColor, s.ToolSizes) = saved;
-        if (settingsBytes != null) File.WriteAllBytes(settingsFile, settingsBytes);
-        else if (File.Exists(settingsFile)) File.Delete(settingsFile);
+        settingsFile.Dispose();
         Directory.Delete(folder, true);
     }
 
     // --- helpers ------------------------------------------------------------------
 
-    /// <summary>Forms and the clipboard want a single-threaded apartment.</summary>
-    static void Sta(Action body)
-    {
-        Exception? error = null;
-        var thread = new Thread(() => { try { body(); } catch (Exception e) { error = e; } });
-        thread.SetApartmentState(ApartmentState.STA);
-        thread.Start();
-        thread.Join();
-        if (error != null) ExceptionDispatchInfo.Capture(error).Throw();
-    }
-
-    static int Source(int x, int y) => Color.FromArgb(x & 255, y & 255, 128).ToArgb();
-
-    static Bitmap Gradient(int w, int h)
-    {
-        var bmp = new Bitmap(w, h, PixelFormat.Format32bppArgb);
-        var data = bmp.LockBits(new Rectangle(0, 0, w, h), ImageLockMode.WriteOnly, PixelFormat.Format32bppArgb);
-        var px = new int[w * h];
-        for (int y = 0; y < h; y++)
-            for (int x = 0; x < w; x++) px[y * w + x] = Source(x, y);
-        for (int y = 0; y < h; y++) Marshal.Copy(px, y * w, data.Scan0 + y * data.Stride, w);
-        bmp.UnlockBits(data);
-        return bmp;
-    }
-
     static CaptureOverlay Open(Rectangle? initial) =>
         new(null, Gradient(320, 240), new Rectangle(0, 0, 320, 240), [], initial);
 
-    static object? Call(object? o, string name, params object?[] args)
-    {
-        var m = typeof(CaptureOverlay).GetMethod(name, Any) ?? throw new MissingMethodException(name);
-        try { return m.Invoke(o, args); }
-        catch (TargetInvocationException e) { ExceptionDispatchInfo.Capture(e.InnerException!).Throw(); throw; }
-    }
-
-    static T Field<T>(object o, string name) => (T)typeof(CaptureOverlay).GetField(name, Any)!.GetValue(o)!;
-
     static bool Key(CaptureOverlay o, Keys k) => (bool)Call(o, "HandleShortcut", k)!;
-
-    static void Mouse(CaptureOverlay o, string handler, int x, int y) =>
-        Call(o, handler, new MouseEventArgs(MouseButtons.Left, 1, x, y, 0));
 
     // --- tests --------------------------------------------------------------------
 

@@ -1,9 +1,7 @@
-using System.Drawing.Imaging;
 using System.Drawing.Text;
-using System.Reflection;
-using System.Runtime.ExceptionServices;
 using System.Windows.Forms;
 using LiteShot.Overlay;
+using static LiteShot.Tests.TestSupport;
 
 namespace LiteShot.Tests;
 
@@ -16,16 +14,13 @@ namespace LiteShot.Tests;
 /// </summary>
 public class OverlayJobsTests : IDisposable
 {
-    const BindingFlags Any = BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public;
 
-    readonly string settingsFile = Path.Combine(AppSettings.Directory, "settings.json");
-    readonly byte[]? settingsBytes;
+    readonly SettingsFileBackup settingsFile = new();
     readonly (int, Dictionary<string, float>?, bool, bool, bool) saved;
     readonly (string, bool, bool, string, string, List<string>) savedText;
 
     public OverlayJobsTests()
     {
-        settingsBytes = File.Exists(settingsFile) ? File.ReadAllBytes(settingsFile) : null;
         var s = AppSettings.Current;
         saved = (s.AnnotationColor, s.ToolSizes == null ? null : new(s.ToolSizes), s.ShowMagnifier, s.ButtonLabels, s.HidePersonalInfo);
         savedText = (s.TextFamily, s.TextBold, s.TextItalic, s.TextAlign, s.TextLook, s.RedactKeywords);
@@ -41,44 +36,15 @@ public class OverlayJobsTests : IDisposable
         (s.AnnotationColor, _, s.ShowMagnifier, s.ButtonLabels, s.HidePersonalInfo) = saved;
         s.ToolSizes = saved.Item2!;
         (s.TextFamily, s.TextBold, s.TextItalic, s.TextAlign, s.TextLook, s.RedactKeywords) = savedText;
-        if (settingsBytes != null) File.WriteAllBytes(settingsFile, settingsBytes);
-        else if (File.Exists(settingsFile)) File.Delete(settingsFile);
+        settingsFile.Dispose();
     }
 
     // --- helpers ------------------------------------------------------------------
 
     static readonly Rectangle Screen0 = new(Point.Empty, Screen.PrimaryScreen.Bounds.Size);
 
-    /// <summary>Forms want a single-threaded apartment.</summary>
-    static void Sta(Action body)
-    {
-        Exception? error = null;
-        var thread = new Thread(() => { try { body(); } catch (Exception e) { error = e; } });
-        thread.SetApartmentState(ApartmentState.STA);
-        thread.Start();
-        thread.Join();
-        if (error != null) ExceptionDispatchInfo.Capture(error).Throw();
-    }
-
-    static Bitmap Plain(int w, int h, Color c)
-    {
-        var bmp = new Bitmap(w, h, PixelFormat.Format32bppArgb);
-        using var g = Graphics.FromImage(bmp);
-        g.Clear(c);
-        return bmp;
-    }
-
     static CaptureOverlay Open(Bitmap shot, Rectangle sel) =>
         new(null, shot, new Rectangle(Point.Empty, shot.Size), [], sel);
-
-    static object? Call(object? o, string name, params object?[] args)
-    {
-        var m = typeof(CaptureOverlay).GetMethod(name, Any) ?? throw new MissingMethodException(name);
-        try { return m.Invoke(o, args); }
-        catch (TargetInvocationException e) { ExceptionDispatchInfo.Capture(e.InnerException!).Throw(); throw; }
-    }
-
-    static T Field<T>(object o, string name) => (T)typeof(CaptureOverlay).GetField(name, Any)!.GetValue(o)!;
 
     static void Click(CaptureOverlay o, Point p)
     {
@@ -86,48 +52,10 @@ public class OverlayJobsTests : IDisposable
         Call(o, "OnMouseUp", new MouseEventArgs(MouseButtons.Left, 1, p.X, p.Y, 0));
     }
 
-    /// <summary>A key as the window receives it.</summary>
-    static bool Press(CaptureOverlay o, Keys k)
-    {
-        var args = new object?[] { Message.Create(IntPtr.Zero, 0x100, IntPtr.Zero, IntPtr.Zero), k };
-        return (bool)Call(o, "ProcessCmdKey", args)!;
-    }
-
     /// <summary>Typed characters, as the window's KeyPress delivers them.</summary>
     static void Type(CaptureOverlay o, string text)
     {
         foreach (char c in text) Call(o, "OnKeyPress", new KeyPressEventArgs(c));
-    }
-
-    /// <summary>Keeps posted continuations for Pump to run on the test's thread: Mono's WinForms
-    /// context sends them to whichever thread first made it, which may be gone.</summary>
-    sealed class PumpContext : SynchronizationContext
-    {
-        internal readonly System.Collections.Concurrent.ConcurrentQueue<(SendOrPostCallback, object?)> Queue = new();
-        public override void Post(SendOrPostCallback d, object? state) => Queue.Enqueue((d, state));
-    }
-
-    /// <summary>Runs messages and posted continuations until done, for at most 15 seconds.</summary>
-    static bool Pump(Func<bool> done)
-    {
-        var until = DateTime.Now.AddSeconds(15);
-        while (!done() && DateTime.Now < until)
-        {
-            if (SynchronizationContext.Current is PumpContext context)
-                while (context.Queue.TryDequeue(out var work)) work.Item1(work.Item2);
-            Application.DoEvents();
-            Thread.Sleep(10);
-        }
-        return done();
-    }
-
-    static int Differing(Bitmap a, Bitmap b, Rectangle area)
-    {
-        int n = 0;
-        for (int y = area.Top; y < area.Bottom; y++)
-            for (int x = area.Left; x < area.Right; x++)
-                if (a.GetPixel(x, y) != b.GetPixel(x, y)) n++;
-        return n;
     }
 
     // --- J15 text -----------------------------------------------------------------
@@ -139,7 +67,7 @@ public class OverlayJobsTests : IDisposable
         AppSettings.Current.TextBold = false;
         var sel = new Rectangle(300, 200, 600, 300);
         var at = new Point(400, 300);
-        using var o = Open(Plain(Screen0.Width, Screen0.Height, Color.White), sel);
+        using var o = Open(Solid(Screen0.Width, Screen0.Height, Color.White), sel);
         var shapes = Field<List<Annotation>>(o, "shapes");
         var undo = Field<Stack<List<Annotation>>>(o, "undoStack");
 
@@ -187,7 +115,7 @@ public class OverlayJobsTests : IDisposable
         Assert.True(Press(o, Keys.Escape));
         Assert.True(Field<bool>(o, "closing"));
         Assert.True(AppSettings.Current.TextBold);
-        using var next = Open(Plain(Screen0.Width, Screen0.Height, Color.White), sel);
+        using var next = Open(Solid(Screen0.Width, Screen0.Height, Color.White), sel);
         Assert.True(Press(next, Keys.T));
         Click(next, at);
         Assert.True(Field<TextShape?>(next, "editing")!.Bold);
@@ -198,7 +126,7 @@ public class OverlayJobsTests : IDisposable
     [Fact]
     public void HidePersonalInfo_BlursTheAddressOcrFinds_AndOffRemovesOnlyItsOwnBlurs() => Sta(() =>
     {
-        var shot = Plain(700, 200, Color.White);
+        var shot = Solid(700, 200, Color.White);
         using (var g = Graphics.FromImage(shot))
         using (var font = new Font(FontFamily.GenericSansSerif, 34, GraphicsUnit.Pixel))
         {
@@ -215,7 +143,7 @@ public class OverlayJobsTests : IDisposable
 
         Assert.True(Press(o, Keys.H));
         Assert.True(AppSettings.Current.HidePersonalInfo);
-        Assert.True(Pump(() => shapes.OfType<BlurShape>().Any(b => b.Auto)), "no automatic blur arrived");
+        Assert.True(Pump(() => shapes.OfType<BlurShape>().Any(b => b.Auto), 15), "no automatic blur arrived");
         var auto = Assert.Single(shapes.OfType<BlurShape>(), b => b.Auto);
         // Over the address ("jane..." starts past the middle of the line), not over "Write to".
         var area = Rectangle.Round(auto.Rect);
@@ -223,8 +151,8 @@ public class OverlayJobsTests : IDisposable
         Assert.Equal("Hid 1 personal detail", Field<string?>(o, "flashText"));
         using (var after = (Bitmap)Call(o, "RenderSelection")!)
         {
-            Assert.True(Differing(before, after, Rectangle.Intersect(area, sel)) > area.Width * area.Height / 10);
-            Assert.Equal(0, Differing(before, after, new Rectangle(30, 70, 100, 40)));
+            Assert.True(Changed(before, after, Rectangle.Intersect(area, sel)) > area.Width * area.Height / 10);
+            Assert.Equal(0, Changed(before, after, new Rectangle(30, 70, 100, 40)));
         }
 
         Assert.True(Press(o, Keys.H));
@@ -238,24 +166,24 @@ public class OverlayJobsTests : IDisposable
     public void BlurFaces_PutsAnOvalOverAFaceAndNothingOnAPlainPicture() => Sta(() =>
     {
         var sel = new Rectangle(32, 32, 192, 160);
-        var shot = Plain(320, 240, Color.FromArgb(150, 140, 120));
+        var shot = Solid(320, 240, Color.FromArgb(150, 140, 120));
         using (var g = Graphics.FromImage(shot))
         using (var magenta = new SolidBrush(Color.FromArgb(255, 0, 255)))
             g.FillRectangle(magenta, 96, 96, 32, 32);   // on the 32 px grid of the selection's crop too
         using var o = Open(shot, sel);
-        using var plain = Open(Plain(320, 240, Color.FromArgb(150, 140, 120)), sel);
+        using var plain = Open(Solid(320, 240, Color.FromArgb(150, 140, 120)), sel);
         SynchronizationContext.SetSynchronizationContext(new PumpContext());
         var shapes = Field<List<Annotation>>(o, "shapes");
 
         Assert.True(Press(o, Keys.F));
-        Assert.True(Pump(() => !Field<bool>(o, "findingFaces")), "face detection did not finish");
+        Assert.True(Pump(() => !Field<bool>(o, "findingFaces"), 15), "face detection did not finish");
         var oval = Assert.IsType<BlurShape>(Assert.Single(shapes));
         Assert.True(oval.Oval && !oval.Auto);
         Assert.True(Rectangle.Round(oval.Rect).Contains(new Rectangle(96, 96, 32, 32)), $"the oval is at {oval.Rect}");
         Assert.Equal("Blurred 1 face", Field<string?>(o, "flashText"));
 
         Assert.True(Press(plain, Keys.F));
-        Assert.True(Pump(() => !Field<bool>(plain, "findingFaces")), "face detection did not finish");
+        Assert.True(Pump(() => !Field<bool>(plain, "findingFaces"), 15), "face detection did not finish");
         Assert.Empty(Field<List<Annotation>>(plain, "shapes"));
         Assert.Equal("No faces found", Field<string?>(plain, "flashText"));
     });

@@ -1,9 +1,7 @@
 using System.Drawing.Imaging;
-using System.Reflection;
-using System.Runtime.ExceptionServices;
-using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using LiteShot.Overlay;
+using static LiteShot.Tests.TestSupport;
 
 namespace LiteShot.Tests;
 
@@ -16,15 +14,12 @@ namespace LiteShot.Tests;
 /// </summary>
 public class OverlayViewTests : IDisposable
 {
-    const BindingFlags Any = BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public;
 
-    readonly string settingsFile = Path.Combine(AppSettings.Directory, "settings.json");
-    readonly byte[]? settingsBytes;
+    readonly SettingsFileBackup settingsFile = new();
     readonly (int, Dictionary<string, float>?, bool, bool) saved;
 
     public OverlayViewTests()
     {
-        settingsBytes = File.Exists(settingsFile) ? File.ReadAllBytes(settingsFile) : null;
         var s = AppSettings.Current;
         saved = (s.AnnotationColor, s.ToolSizes == null ? null : new(s.ToolSizes), s.ShowMagnifier, s.ButtonLabels);
         s.ShowMagnifier = false;
@@ -35,59 +30,21 @@ public class OverlayViewTests : IDisposable
     {
         var s = AppSettings.Current;
         (s.AnnotationColor, s.ToolSizes, s.ShowMagnifier, s.ButtonLabels) = saved;
-        if (settingsBytes != null) File.WriteAllBytes(settingsFile, settingsBytes);
-        else if (File.Exists(settingsFile)) File.Delete(settingsFile);
+        settingsFile.Dispose();
     }
 
     // --- helpers ------------------------------------------------------------------
 
     static readonly Rectangle Screen0 = new(Point.Empty, Screen.PrimaryScreen.Bounds.Size);
 
-    /// <summary>Forms want a single-threaded apartment.</summary>
-    static void Sta(Action body)
-    {
-        Exception? error = null;
-        var thread = new Thread(() => { try { body(); } catch (Exception e) { error = e; } });
-        thread.SetApartmentState(ApartmentState.STA);
-        thread.Start();
-        thread.Join();
-        if (error != null) ExceptionDispatchInfo.Capture(error).Throw();
-    }
-
-    static int Source(int x, int y) => Color.FromArgb(x & 255, y & 255, 128).ToArgb();
-
-    static Bitmap Gradient(int w, int h)
-    {
-        var bmp = new Bitmap(w, h, PixelFormat.Format32bppArgb);
-        var data = bmp.LockBits(new Rectangle(0, 0, w, h), ImageLockMode.WriteOnly, PixelFormat.Format32bppArgb);
-        var px = new int[w * h];
-        for (int y = 0; y < h; y++)
-            for (int x = 0; x < w; x++) px[y * w + x] = Source(x, y);
-        Marshal.Copy(px, 0, data.Scan0, px.Length);
-        bmp.UnlockBits(data);
-        return bmp;
-    }
-
     /// <summary>An overlay over the primary screen (virtual screen at 0,0), so its one monitor is
     /// the canvas.</summary>
     static CaptureOverlay Open(Rectangle? initial, List<Rectangle>? windows = null) =>
         new(null, Gradient(Screen0.Width, Screen0.Height), Screen0, windows ?? [], initial);
 
-    static object? Call(object? o, string name, params object?[] args)
-    {
-        var m = typeof(CaptureOverlay).GetMethod(name, Any) ?? throw new MissingMethodException(name);
-        try { return m.Invoke(o, args); }
-        catch (TargetInvocationException e) { ExceptionDispatchInfo.Capture(e.InnerException!).Throw(); throw; }
-    }
-
-    static T Field<T>(object o, string name) => (T)typeof(CaptureOverlay).GetField(name, Any)!.GetValue(o)!;
-
     static T Prop<T>(object o, string name) => (T)typeof(CaptureOverlay).GetProperty(name, Any)!.GetValue(o)!;
 
     static Rectangle Sel(CaptureOverlay o) => Field<Rectangle>(o, "sel");
-
-    static void Mouse(CaptureOverlay o, string handler, int x, int y, MouseButtons button = MouseButtons.Left) =>
-        Call(o, handler, new MouseEventArgs(button, 1, x, y, 0));
 
     static void Drag(CaptureOverlay o, Point from, Point to)
     {
@@ -95,13 +52,6 @@ public class OverlayViewTests : IDisposable
         Mouse(o, "OnMouseMove", (from.X + to.X) / 2, (from.Y + to.Y) / 2);
         Mouse(o, "OnMouseMove", to.X, to.Y);
         Mouse(o, "OnMouseUp", to.X, to.Y);
-    }
-
-    /// <summary>A key as the window receives it.</summary>
-    static bool Press(CaptureOverlay o, Keys k)
-    {
-        var args = new object?[] { Message.Create(IntPtr.Zero, 0x100, IntPtr.Zero, IntPtr.Zero), k };
-        return (bool)Call(o, "ProcessCmdKey", args)!;
     }
 
     // --- selecting ----------------------------------------------------------------

@@ -3,6 +3,7 @@ using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
 using System.Windows.Forms;
+using static LiteShot.Tests.TestSupport;
 
 namespace LiteShot.Tests;
 
@@ -75,27 +76,6 @@ public class SettingsTests(SettingsHost fixture) : IClassFixture<SettingsHost>
 
     private static void Pick(Segmented s, int index, int count) =>
         Raise(s, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, s.Width * (2 * index + 1) / (2 * count), s.Height / 2, 0));
-
-    /// <summary>Keeps posted continuations for Pump to run on the test's thread: Mono's WinForms
-    /// context sends them to whichever thread first made it, which may be gone.</summary>
-    private sealed class PumpContext : SynchronizationContext
-    {
-        internal readonly System.Collections.Concurrent.ConcurrentQueue<(SendOrPostCallback, object?)> Queue = new();
-        public override void Post(SendOrPostCallback d, object? state) => Queue.Enqueue((d, state));
-    }
-
-    private static bool Pump(Func<bool> done)
-    {
-        var until = DateTime.Now.AddSeconds(10);
-        while (!done() && DateTime.Now < until)
-        {
-            if (SynchronizationContext.Current is PumpContext context)
-                while (context.Queue.TryDequeue(out var work)) work.Item1(work.Item2);
-            Application.DoEvents();
-            Thread.Sleep(10);
-        }
-        return done();
-    }
 
     private static string SettingsFile => Path.Combine(AppSettings.Directory, "settings.json");
 

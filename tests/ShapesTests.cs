@@ -1,18 +1,11 @@
 using System.Drawing.Imaging;
 using LiteShot.Overlay;
+using static LiteShot.Tests.TestSupport;
 
 namespace LiteShot.Tests;
 
 public class ShapesTests
 {
-    static Bitmap Canvas(int w, int h, Color c)
-    {
-        var b = new Bitmap(w, h, PixelFormat.Format32bppArgb);
-        using var g = Graphics.FromImage(b);
-        g.Clear(c);
-        return b;
-    }
-
     /// <summary>Vertical stripes 4 px wide, black and white, so any smoothing shows.</summary>
     static Bitmap Stripes(int w, int h)
     {
@@ -36,15 +29,6 @@ public class ShapesTests
 
     static bool Same(Color a, Color b) => a.ToArgb() == b.ToArgb();
 
-    static int Changed(Bitmap a, Bitmap b, Rectangle r)
-    {
-        int n = 0;
-        for (int y = r.Top; y < r.Bottom; y++)
-            for (int x = r.Left; x < r.Right; x++)
-                if (!Same(a.GetPixel(x, y), b.GetPixel(x, y))) n++;
-        return n;
-    }
-
     static int ChangedOutside(Bitmap a, Bitmap b, Rectangle keep)
     {
         int n = 0;
@@ -57,7 +41,7 @@ public class ShapesTests
     [Fact]
     public void TwoPointShapes_StrokeLineArrowRectAndEllipse()
     {
-        using var white = Canvas(100, 100, Color.White);
+        using var white = Solid(100, 100, Color.White);
 
         using (var line = Render(new LineShape { A = new Point(10, 50), B = new Point(90, 50), Size = 6, Color = Color.Red }, white))
         {
@@ -143,7 +127,7 @@ public class ShapesTests
     [Fact]
     public void Stroke_PenIsOpaque_HighlighterIsTranslucentWithoutDarkeningItsOverlaps_AndOnePointIsADot()
     {
-        using var white = Canvas(100, 60, Color.White);
+        using var white = Solid(100, 60, Color.White);
         var blue = Color.FromArgb(0, 0, 255);
 
         using (var pen = Render(new StrokeShape { Points = { new(10, 30), new(90, 30) }, Size = 8, Color = blue }, white))
@@ -180,7 +164,7 @@ public class ShapesTests
     [Fact]
     public void Counter_DrawsADiscWithAContrastingNumber()
     {
-        using var white = Canvas(60, 60, Color.White);
+        using var white = Solid(60, 60, Color.White);
         foreach (var (disc, digits) in new[] { (Color.FromArgb(200, 0, 0), true), (Color.FromArgb(255, 230, 0), false) })
         {
             using var b = Render(new CounterShape { Center = new PointF(30, 30), Size = 40, Number = 7, Color = disc }, white);
@@ -317,7 +301,7 @@ public class ShapesTests
     [Fact]
     public async Task FaceFinder_ReturnsInflatedFacesClippedToTheImage()
     {
-        using var image = Canvas(320, 256, Color.FromArgb(150, 140, 120));
+        using var image = Solid(320, 256, Color.FromArgb(150, 140, 120));
         using (var g = Graphics.FromImage(image))
         using (var magenta = new SolidBrush(Color.FromArgb(255, 0, 255)))
         {

@@ -6,6 +6,7 @@ using LiteShot.Stubs;
 using Org.BouncyCastle.Crypto.Engines;
 using Org.BouncyCastle.Crypto.Modes;
 using Org.BouncyCastle.Crypto.Parameters;
+using static LiteShot.Tests.TestSupport;
 
 namespace LiteShot.Tests;
 
@@ -13,14 +14,6 @@ namespace LiteShot.Tests;
 public class StubsTests
 {
     static readonly HttpClient Http = new();
-
-    static Bitmap Solid(int width, int height, Color color)
-    {
-        var bitmap = new Bitmap(width, height);
-        using var g = Graphics.FromImage(bitmap);
-        g.Clear(color);
-        return bitmap;
-    }
 
     static byte[] Png(Bitmap bitmap)
     {
@@ -35,18 +28,14 @@ public class StubsTests
     /// </summary>
     sealed class Restore : IDisposable
     {
-        static string FilePath => Path.Combine(AppSettings.Directory, "settings.json");
         readonly string memory = JsonSerializer.Serialize(AppSettings.Current);
-        readonly byte[]? file = File.Exists(FilePath) ? File.ReadAllBytes(FilePath) : null;
+        readonly SettingsFileBackup file = new();
         readonly string syncNode = SyncNodeClient.Base;
 
         public void Dispose()
         {
-            var saved = JsonSerializer.Deserialize<AppSettings>(memory)!;
-            foreach (var p in typeof(AppSettings).GetProperties().Where(p => p.GetSetMethod() is { IsStatic: false }))
-                p.SetValue(AppSettings.Current, p.GetValue(saved));
-            if (file is null) File.Delete(FilePath);
-            else File.WriteAllBytes(FilePath, file);
+            RestoreSettings(memory);
+            file.Dispose();
             SyncNodeClient.Base = syncNode;
         }
     }

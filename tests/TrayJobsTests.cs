@@ -1,10 +1,10 @@
-using System.Drawing.Imaging;
 using System.Net;
 using System.Net.Http;
 using System.Reflection;
 using System.Text.Json;
 using System.Windows.Forms;
 using LiteShot.Stubs;
+using static LiteShot.Tests.TestSupport;
 
 namespace LiteShot.Tests;
 
@@ -39,36 +39,12 @@ public class TrayJobsTests
 
         public void Dispose()
         {
-            var saved = JsonSerializer.Deserialize<AppSettings>(memory)!;
-            foreach (var p in typeof(AppSettings).GetProperties().Where(p => p.GetSetMethod() is { IsStatic: false }))
-                p.SetValue(AppSettings.Current, p.GetValue(saved));
+            RestoreSettings(memory);
             SyncNodeClient.Base = syncNode;
             typeof(TrayApp).GetProperty(nameof(TrayApp.Instance))!.SetValue(null, instance);
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", config);
             try { Directory.Delete(Path, true); } catch (IOException) { }
         }
-    }
-
-    /// <summary>Keeps posted continuations for Pump to run on the test's thread: Mono's WinForms
-    /// context sends them to whichever thread first made it, which may be gone.</summary>
-    sealed class PumpContext : SynchronizationContext
-    {
-        internal readonly System.Collections.Concurrent.ConcurrentQueue<(SendOrPostCallback, object?)> Queue = new();
-        public override void Post(SendOrPostCallback d, object? state) => Queue.Enqueue((d, state));
-    }
-
-    /// <summary>Runs posted work and window messages until done, for at most ten seconds.</summary>
-    static bool Pump(Func<bool> done)
-    {
-        var until = DateTime.Now.AddSeconds(10);
-        while (!done() && DateTime.Now < until)
-        {
-            if (SynchronizationContext.Current is PumpContext context)
-                while (context.Queue.TryDequeue(out var work)) work.Item1(work.Item2);
-            Application.DoEvents();
-            Thread.Sleep(10);
-        }
-        return done();
     }
 
     /// <summary>
@@ -111,14 +87,6 @@ public class TrayJobsTests
         parent.DropDownItems.OfType<ToolStripMenuItem>().Single(i => i.Text == text);
 
     static string SettingsFile => Path.Combine(AppSettings.Directory, "settings.json");
-
-    static Bitmap Solid(int width, int height, Color color)
-    {
-        var bitmap = new Bitmap(width, height);
-        using var g = Graphics.FromImage(bitmap);
-        g.Clear(color);
-        return bitmap;
-    }
 
     // ------------------------------------------------------------------ J7 recent uploads
 
