@@ -58,7 +58,6 @@ namespace LiteShot
         {
             public bool StartsWith(char c) => s.Length > 0 && s[0] == c;
             public bool EndsWith(char c) => s.Length > 0 && s[s.Length - 1] == c;
-            public bool Contains(char c) => s.IndexOf(c) >= 0;
             public string[] Split(string separator) => s.Split([separator], StringSplitOptions.None);
         }
 
