@@ -5,11 +5,8 @@ cd "$(dirname "$0")"
 if [ -z "${DISPLAY:-}" ] && command -v xvfb-run >/dev/null; then
   exec xvfb-run -a -s "-screen 0 1600x900x24" bash "$0" "$@"
 fi
-for p in 002_LiteShotCore/LiteShot.Core.csproj 001_LiteShot/LiteShot.csproj stubs/LiteShot.Stubs.csproj tests/LiteShot.Tests.csproj; do
-  if [ -f "$p" ] && { [ "$p" != 001_LiteShot/LiteShot.csproj ] || grep -q LiteShot.csproj tests/LiteShot.Tests.csproj; }; then
-    dotnet build "$p" -nologo -v q -clp:ErrorsOnly
-  fi
-done
+# The test project references the library, the app and the stand-ins, so this builds them all.
+dotnet build tests/LiteShot.Tests.csproj -nologo -v q -clp:ErrorsOnly
 packages=$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')
 runner="$packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
 bin="${LS_OBJ:+$LS_OBJ/bin/LiteShot.Tests/}"
