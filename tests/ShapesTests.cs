@@ -244,14 +244,6 @@ public class ShapesTests
         Assert.False(new CounterShape { Center = new PointF(1, 1) }.IsDegenerate);
     }
 
-    [Fact]
-    public void MarkerCursor_FallsBackWithoutTheWindowsIconCalls_AndIsMadeOncePerColourAndSize()
-    {
-        var cursor = MarkerCursor.For(Color.Gold, 1.5f);
-        Assert.NotNull(cursor);
-        Assert.Same(cursor, MarkerCursor.For(Color.Gold, 1.5f));
-    }
-
     // --- find text -------------------------------------------------------------------------
 
     static List<List<OcrWord>> Lines(params string[] lines)

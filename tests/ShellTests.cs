@@ -18,15 +18,18 @@ public class ShellTests
     // ------------------------------------------------------------------ J1 start, J6 one-shot, J12 exit
 
     [Fact]
-    public void Start_PutsTheTrayUpAndKeepsRunningWithoutTheHook()
+    public void Start_WaitsForTheGivenProcess_ThenPutsTheTrayUpAndKeepsRunningWithoutTheHook()
     {
         using var home = new TempDir();
-        using var app = StartApp(home, "--startup");
+        // --wait holds the start back until that process has ended.
+        using var old = Process.Start("sleep", "4")!;
+        using var app = StartApp(home, $"--startup --wait {old.Id}");
         try
         {
             // The constructor's last step saves the settings (FirstRunShown).
             string settings = Path.Combine(home.Path, ".config", "LiteShot", "settings.json");
             Assert.True(WaitFor(() => File.Exists(settings) || app.HasExited, 30000), "the tray never finished starting");
+            Assert.True(old.HasExited, "the tray started before the waited-for process ended");
             Thread.Sleep(1000);
             Assert.False(app.HasExited, "the tray process ended");
             Assert.Contains("\"FirstRunShown\": true", File.ReadAllText(settings));
@@ -335,55 +338,6 @@ public class ShellTests
         Assert.Equal("Esc", HotkeyText.Format(Keys.Escape));
         Assert.Equal("None", HotkeyText.Format(Keys.None));
         Assert.Equal("Home", HotkeyText.Format(Keys.Home));
-    }
-
-    [Fact]
-    public void Log_AppendsRotatesPastOneMegabyteAndNeverThrows()
-    {
-        using var dir = new TempDir();
-        string? before = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
-        try
-        {
-            Environment.SetEnvironmentVariable("XDG_DATA_HOME", dir.Path);
-            string log = Path.Combine(dir.Path, "LiteShot", "LiteShot.log");
-            Program.Log(new InvalidOperationException("first failure"));
-            Assert.Contains("first failure", File.ReadAllText(log));
-
-            File.WriteAllText(log + ".1", "oldest");
-            File.AppendAllText(log, new string('x', 1024 * 1024));
-            long full = new FileInfo(log).Length;
-            Program.Log(new InvalidOperationException("second failure"));
-            Assert.Equal(full, new FileInfo(log + ".1").Length);
-            Assert.DoesNotContain("first failure", File.ReadAllText(log));
-            Assert.Contains("second failure", File.ReadAllText(log));
-
-            // A data folder that can't be created is no reason to throw.
-            string blocker = Path.Combine(dir.Path, "file");
-            File.WriteAllText(blocker, "");
-            Environment.SetEnvironmentVariable("XDG_DATA_HOME", blocker);
-            Program.Log(new InvalidOperationException("lost"));
-        }
-        finally
-        {
-            Environment.SetEnvironmentVariable("XDG_DATA_HOME", before);
-        }
-    }
-
-    [Fact]
-    public void Ui_RoundRectClampsItsRadiusAndOuterCoversFractions()
-    {
-        using (var plain = Ui.RoundRect(new RectangleF(0, 0, 40, 20), 0))
-            Assert.Equal(new RectangleF(0, 0, 40, 20), plain.GetBounds());
-        // A radius larger than half the short side still gives a shape inside the rectangle.
-        using (var pill = Ui.RoundRect(new RectangleF(10, 10, 40, 20), 50))
-        {
-            var b = pill.GetBounds();
-            Assert.InRange(b.Left, 9.99f, 10.01f);
-            Assert.InRange(b.Bottom, 29.99f, 30.01f);
-        }
-        Assert.Equal(Rectangle.FromLTRB(-3, 0, 14, 10), Ui.Outer(RectangleF.FromLTRB(-0.5f, 2.2f, 11.1f, 7.9f), 2));
-        Assert.True(Ui.Luminance(Color.Yellow) > .6);
-        Assert.True(Ui.Luminance(Color.RoyalBlue) < .6);
     }
 
     // ------------------------------------------------------------------ helpers

@@ -147,6 +147,45 @@ public class TrayJobsTests
         }
     }
 
+    // ------------------------------------------------------------------ J3 capture full screen
+
+    [Fact]
+    public void CaptureFullScreen_SavesCopiesAndItsBalloonOpensTheFolder()
+    {
+        using var scratch = new Scratch();
+        Settings.SaveFolder = Path.Combine(scratch.Path, "shots");
+        Settings.HidePersonalInfo = false;
+        Settings.ShowNotifications = true;
+        // xdg-open stands in as a script that writes down what it was asked to open.
+        string bin = Path.Combine(scratch.Path, "bin"), opened = Path.Combine(scratch.Path, "opened");
+        Directory.CreateDirectory(bin);
+        File.WriteAllText(Path.Combine(bin, "xdg-open"), $"#!/bin/sh\necho \"$1\" > '{opened}'\n");
+        System.Diagnostics.Process.Start("chmod", $"+x {bin}/xdg-open")!.WaitForExit();
+        string? path = Environment.GetEnvironmentVariable("PATH");
+        Environment.SetEnvironmentVariable("PATH", bin + ":" + path);
+
+        var app = new TrayApp(launchedAtStartup: true);
+        using var pumped = new Pumped();
+        try
+        {
+            MenuItem(app, "Capture full screen").PerformClick();
+            Assert.True(Pump(() => Directory.Exists(Settings.SaveFolder) && Directory.GetFiles(Settings.SaveFolder).Length > 0), "nothing saved");
+            using (var file = new Bitmap(Assert.Single(Directory.GetFiles(Settings.SaveFolder))))
+                Assert.Equal(SystemInformation.VirtualScreen.Size, file.Size);
+            Assert.True(Clipboard.ContainsImage());
+
+            // The balloon's click shows the folder, though another balloon was up before it.
+            typeof(NotifyIcon).GetMethod("OnBalloonTipClicked", BindingFlags.Instance | BindingFlags.NonPublic)!
+                .Invoke(Tray(app), [EventArgs.Empty]);
+            Assert.True(Pump(() => File.Exists(opened) && File.ReadAllText(opened).Trim() == Settings.SaveFolder), "the folder was not opened");
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("PATH", path);
+            Exit(app);
+        }
+    }
+
     // ------------------------------------------------------------------ J12 exit
 
     [Fact]

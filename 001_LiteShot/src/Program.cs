@@ -34,7 +34,8 @@ internal static class Program
             try
             {
                 using var old = Process.GetProcessById(waitFor);
-                old.WaitForExit(10000);
+                // Polled: under Mono WaitForExit returns at once for a process that isn't our child.
+                for (int waited = 0; !old.HasExited && waited < 10000; waited += 100) Thread.Sleep(100);
             }
             catch (ArgumentException) { /* already gone */ }
         }
@@ -83,7 +84,7 @@ internal static class Program
 
     /// <summary>
     /// Appends the time and the exception to LiteShot.log in the local application data folder.
-    /// Past 1 MB the log becomes LiteShot.log.1, replacing the older one. Never throws.
+    /// Never throws.
     /// </summary>
     internal static void Log(Exception ex)
     {
@@ -91,13 +92,7 @@ internal static class Program
         {
             string folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "LiteShot");
             Directory.CreateDirectory(folder);
-            string path = Path.Combine(folder, "LiteShot.log");
-            if (File.Exists(path) && new FileInfo(path).Length > 1024 * 1024)
-            {
-                File.Delete(path + ".1");
-                File.Move(path, path + ".1");
-            }
-            File.AppendAllText(path, $"{DateTime.Now:yyyy-MM-dd HH:mm:ss}  {ex}{Environment.NewLine}");
+            File.AppendAllText(Path.Combine(folder, "LiteShot.log"), $"{DateTime.Now:yyyy-MM-dd HH:mm:ss}  {ex}{Environment.NewLine}");
         }
         catch { /* ignore */ }
     }

@@ -851,11 +851,12 @@ internal sealed class TrayApp : ApplicationContext
     {
         // Errors and forced messages appear even with notifications turned off.
         if (!Settings.ShowNotifications && !error && !force) return;
-        // A new balloon replaces the click action of any previous one.
-        balloonClick = onClick;
         // Empty text becomes a single space because ShowBalloonTip rejects empty text.
         tray.ShowBalloonTip(5000, title, string.IsNullOrEmpty(text) ? " " : text,
                             error ? ToolTipIcon.Warning : ToolTipIcon.None);
+        // A new balloon replaces the click action of any previous one. Set after showing it,
+        // because Mono closes the previous balloon inside ShowBalloonTip, which drops the action.
+        balloonClick = onClick;
     }
 
     public void ShowSettings(int page = 0)
