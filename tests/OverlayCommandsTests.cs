@@ -52,9 +52,12 @@ public class OverlayCommandsTests : IDisposable
     {
         using (var bare = Open(null))
         {
-            // Tool keys act on a selection; without one they pass on.
+            // Tool keys act on a selection; without one they pass on, but S starts a scrolling
+            // capture of the window under the cursor (here it says it needs the tray app).
             Assert.False(Key(bare, Keys.P));
             Assert.Equal(Tool.None, Field<Tool>(bare, "tool"));
+            Assert.True(Key(bare, Keys.S));
+            Assert.Equal("Scrolling capture needs the tray app", Field<string?>(bare, "flashText"));
         }
 
         using var o = Open(Sel);
@@ -125,10 +128,20 @@ public class OverlayCommandsTests : IDisposable
     });
 
     [Fact]
-    public void DoSave_WritesTheSelectionToTheFolderAndCloses() => Sta(() =>
+    public void DoSave_WritesTheSelectionToTheFolderAndCloses_AFailedSaveIsToldAndKeepsItOpen() => Sta(() =>
     {
         AppSettings.Current.AskWhereToSave = false;
         using var o = Open(Sel);
+        // A folder under a file can't be made: the overlay says why and stays.
+        string blocker = Path.Combine(folder, "file");
+        File.WriteAllText(blocker, "");
+        AppSettings.Current.SaveFolder = Path.Combine(blocker, "shots");
+        Call(o, "DoSave");
+        Assert.False(Field<bool>(o, "closing"));
+        Assert.NotNull(Field<string?>(o, "flashText"));
+        File.Delete(blocker);
+        AppSettings.Current.SaveFolder = folder;
+
         Call(o, "DoSave");
         Assert.True(Field<bool>(o, "closing"));
         string path = Assert.Single(Directory.GetFiles(folder));
@@ -164,24 +177,30 @@ public class OverlayCommandsTests : IDisposable
     }
 
     [Fact]
-    public void AiPrompt_RunPutsThePromptFirstOnceIgnoringCaseAndKeepsEight() => Sta(() =>
+    public void AiPrompt_SuggestsTwoRecentThenDefaults_RunPutsThePromptFirstOnceAndKeepsEight_VideoRunsEmpty() => Sta(() =>
     {
         var s = AppSettings.Current;
         s.AiEditPrompts = Enumerable.Range(1, 8).Select(i => "prompt " + i).ToList();
         s.AiEditPrompts[4] = "make it blue";
-        s.AiVideoPrompts = null!;   // as a settings file holding null reads
+        s.AiVideoPrompts = new();
         using var o = Open(Sel);
         Call(o, "OpenAiPrompt", AiKind.Edit);
         var box = Field<TextBox>(o, "aiBox");
+        Assert.Equal(new[] { "prompt 1", "prompt 2" }.Concat(AiService.EditSuggestions), Prop<List<string>>(o, "AiRecent"));
+        Assert.Equal(8, Field<RectangleF[]>(o, "aiRows").Length);
 
+        // An edit needs words.
         box.Text = "   ";
         Assert.True((bool)Call(o, "HandleAiKey", Keys.Enter)!);
+        Assert.Null(Field<string?>(o, "flashText"));
         Assert.Equal("prompt 1", s.AiEditPrompts[0]);
 
         box.Text = "  Make it BLUE ";
         Call(o, "HandleAiKey", Keys.Enter);
         Assert.Equal(new[] { "Make it BLUE", "prompt 1", "prompt 2", "prompt 3", "prompt 4", "prompt 6", "prompt 7", "prompt 8" },
             s.AiEditPrompts);
+        // Without the tray app the run stops at the flash.
+        Assert.Equal("AI needs the tray app", Field<string?>(o, "flashText"));
 
         box.Text = "brand new";
         Call(o, "HandleAiKey", Keys.Enter);
@@ -189,10 +208,14 @@ public class OverlayCommandsTests : IDisposable
         Assert.Equal(new[] { "brand new", "Make it BLUE" }, s.AiEditPrompts.Take(2));
         Assert.DoesNotContain("prompt 8", s.AiEditPrompts);
 
+        // A first video: the defaults are suggested, and an empty box runs with the default prompt.
         Call(o, "CloseAiPrompt");
         Call(o, "OpenAiPrompt", AiKind.Video);
-        box.Text = "wave";
+        Assert.Equal(AiService.VideoSuggestions, Prop<List<string>>(o, "AiRecent"));
+        typeof(CaptureOverlay).GetField("flashText", Any)!.SetValue(o, null);
+        box.Text = "";
         Call(o, "HandleAiKey", Keys.Enter);
-        Assert.Equal(new[] { "wave" }, s.AiVideoPrompts);
+        Assert.Equal("AI needs the tray app", Field<string?>(o, "flashText"));
+        Assert.Empty(s.AiVideoPrompts);
     });
 }

@@ -42,8 +42,6 @@ public class OverlayViewTests : IDisposable
     static CaptureOverlay Open(Rectangle? initial, List<Rectangle>? windows = null) =>
         new(null, Gradient(Screen0.Width, Screen0.Height), Screen0, windows ?? [], initial);
 
-    static T Prop<T>(object o, string name) => (T)typeof(CaptureOverlay).GetProperty(name, Any)!.GetValue(o)!;
-
     static Rectangle Sel(CaptureOverlay o) => Field<Rectangle>(o, "sel");
 
     static void Drag(CaptureOverlay o, Point from, Point to)
@@ -200,6 +198,22 @@ public class OverlayViewTests : IDisposable
         Call(o, "UpdateView", false);
         Assert.True(tools.Bounds.Right < corner.Left, $"tools at {tools.Bounds}");
         Assert.True(actions.Bounds.Bottom < corner.Top, $"actions at {actions.Bounds}");
+
+        // Too narrow to right-align the actions under it without reaching the tools, and in the
+        // lower half with captions on: the bars and the text ribbon (up at once on T) keep apart.
+        var textBar = Field<Toolbar>(o, "textBar");
+        Call(o, "HandleShortcut", Keys.T);
+        foreach (var (small, labels) in new[] { (new Rectangle(200, 300, 201, 201), false), (new Rectangle(300, h - 300, 201, 201), true) })
+        {
+            AppSettings.Current.ButtonLabels = labels;
+            typeof(CaptureOverlay).GetField("sel", Any)!.SetValue(o, small);
+            Call(o, "UpdateView", false);
+            var bars = new[] { tools.Bounds, actions.Bounds, textBar.Bounds };
+            Assert.All(bars, b => Assert.True(!b.IsEmpty && Screen0.Contains(Rectangle.Round(b)), $"a bar at {b}"));
+            Assert.False(bars[0].IntersectsWith(bars[1]) || bars[0].IntersectsWith(bars[2]) || bars[1].IntersectsWith(bars[2]),
+                $"tools at {bars[0]}, actions at {bars[1]}, text at {bars[2]}");
+        }
+        Call(o, "HandleShortcut", Keys.T);
 
         // The whole monitor: both inside, apart, and hit where they are.
         Call(o, "SelectAll");

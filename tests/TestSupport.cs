@@ -91,6 +91,7 @@ static class TestSupport
     }
 
     internal static T Field<T>(object o, string name) => (T)typeof(CaptureOverlay).GetField(name, Any)!.GetValue(o)!;
+    internal static T Prop<T>(object o, string name) => (T)typeof(CaptureOverlay).GetProperty(name, Any)!.GetValue(o)!;
 
     internal static void Mouse(CaptureOverlay o, string handler, int x, int y, MouseButtons button = MouseButtons.Left) =>
         Call(o, handler, new MouseEventArgs(button, 1, x, y, 0));

@@ -151,21 +151,11 @@ internal sealed partial class CaptureOverlay : Form
             y = sel.Top - gap - size.Height;
             if (y < screen.Top + 4) y = sel.Top + gap;
         }
-        // Never over the tools: the strip moves beside them instead.
-        var toolsBounds = tools.Bounds;
-        // The tools' bounds are grown by the gap, so the strip also keeps clear of them by that
-        // margin.
-        if (new RectangleF(x, y, size.Width, size.Height).IntersectsWith(RectangleF.Inflate(toolsBounds, gap, gap)))
-            x = toolsBounds.Left > anchor.Left ? toolsBounds.Left - gap - size.Width : toolsBounds.Right + gap;
-
-        // Math.Max keeps the upper bound at least the lower one, since Math.Clamp throws when min
-        // exceeds max; with a screen from 0 to 800 and a strip 900 wide, the bound is max(4, -104)
-        // = 4, so x becomes 4.
-        x = Math.Clamp(x, screen.Left + 4, Math.Max(screen.Left + 4, screen.Right - size.Width - 4));
-        y = Math.Clamp(y, screen.Top + 4, Math.Max(screen.Top + 4, screen.Bottom - size.Height - 4));
+        // Never over the tools or the actions: the strip moves beside them instead, by the gap.
+        var at = KeepClear(new PointF(x, y), size, screen, gap, tools.Bounds, actions.Bounds);
         textBar.Anchor = anchor;
         // Rounded to whole pixels before layout.
-        textBar.Layout(new PointF(MathF.Round(x), MathF.Round(y)), S);
+        textBar.Layout(new PointF(MathF.Round(at.X), MathF.Round(at.Y)), S);
     }
 
     /// <summary>Apply a style to the selected text (one undo step for the lot), or make

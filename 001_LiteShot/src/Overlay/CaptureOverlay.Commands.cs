@@ -33,6 +33,8 @@ internal sealed partial class CaptureOverlay
             case Keys.Control | Keys.A: SelectAll(); return true;
             case Keys.Control | Keys.F: OpenFind(); return true;
             case Keys.Delete or Keys.Back: DeleteSelectedShape(); return true;
+            // Without a selection it takes the window under the cursor, or asks for an area.
+            case Keys.S: StartScrollCapture(); return true;
             case Keys.C when ShowMagnifier:
                 // The colour under the magnifier's crosshair, as the loupe shows it.
                 Color c = shot.GetPixel(mouse.X, mouse.Y);
@@ -57,11 +59,10 @@ internal sealed partial class CaptureOverlay
             case Keys.U: SetTool(Tool.BlurBrush); return true;
             case Keys.H: ToggleHidePersonal(); return true;
             case Keys.F: BlurFaces(); return true;
-            case Keys.S: StartScrollCapture(); return true;
             case Keys.Control | Keys.C or Keys.Enter: DoCopy(); return true;
             case Keys.Control | Keys.S: DoSave(); return true;
-            case Keys.Control | Keys.D: DoUpload(UploadKind.Link); return true;
-            case Keys.Control | Keys.K: DoUpload(UploadKind.Search); return true;
+            case Keys.Control | Keys.D: UploadLink(); return true;
+            case Keys.Control | Keys.K: SearchImage(); return true;
             case Keys.Control | Keys.P: DoPrint(); return true;
             case Keys.Control | Keys.T: DoPin(); return true;
             case Keys.Control | Keys.Shift | Keys.C: DoOcr(); return true;
@@ -206,7 +207,9 @@ internal sealed partial class CaptureOverlay
         using (Bitmap img = RenderSelection())
         {
             ImageOutput.CopyToClipboard(img);
-            if (AppSettings.Current.AutoSaveCopies) ImageOutput.SaveToFolder(img);
+            // The copy stands; a failed save is told in a flash, with the overlay left open.
+            try { if (AppSettings.Current.AutoSaveCopies) ImageOutput.SaveToFolder(img); }
+            catch (Exception e) { ShowFlash(e.Message); return; }
         }
         CloseOverlay();
     }
@@ -215,7 +218,11 @@ internal sealed partial class CaptureOverlay
     {
         string? path;
         using (Bitmap img = RenderSelection())
-            path = AppSettings.Current.AskWhereToSave ? ImageOutput.SaveWithDialog(this, img) : ImageOutput.SaveToFolder(img);
+        {
+            // A failed save is told in a flash, with the overlay left open.
+            try { path = AppSettings.Current.AskWhereToSave ? ImageOutput.SaveWithDialog(this, img) : ImageOutput.SaveToFolder(img); }
+            catch (Exception e) { ShowFlash(e.Message); return; }
+        }
         // A cancelled dialog leaves the overlay open.
         if (path == null) return;
         host?.NotifySaved(path);
@@ -302,9 +309,8 @@ internal sealed partial class CaptureOverlay
 
     private bool AiOpen => aiMode.HasValue && ChromeVisible;
 
-    /// <summary>The recent prompts of the open kind, newest first; a list read as null is empty.</summary>
-    private List<string> AiRecent =>
-        (aiMode == AiKind.Video ? AppSettings.Current.AiVideoPrompts : AppSettings.Current.AiEditPrompts) ?? [];
+    /// <summary>The open kind's suggestions: its two newest prompts, then the defaults.</summary>
+    private List<string> AiRecent => aiMode is { } kind ? AiService.Suggestions(kind).ToList() : [];
 
     private void OpenAiPrompt(AiKind kind)
     {
@@ -347,7 +353,7 @@ internal sealed partial class CaptureOverlay
 
     /// <summary>
     /// A glass panel beyond the action bar, centred on the button that opened it: the prompt
-    /// field with Go beside it, then up to eight recent prompts. Flipped to the bar's other side
+    /// field with Go beside it, then up to eight suggested prompts. Flipped to the bar's other side
     /// when it would leave the monitor.
     /// </summary>
     private void LayoutAi()
@@ -479,21 +485,17 @@ internal sealed partial class CaptureOverlay
     }
 
     /// <summary>
-    /// Runs the prompt in the box: it goes to the front of its kind's recent prompts (once,
-    /// ignoring case, eight at most), then the tray app edits or animates the selection.
+    /// Runs the prompt in the box: it goes to the front of its kind's recent prompts, then the
+    /// tray app edits or animates the selection. An empty box makes a video with the default
+    /// prompt; an edit needs words.
     /// </summary>
     private void RunAiPrompt()
     {
         if (aiMode is not { } kind || aiBox == null) return;
         string prompt = aiBox.Text.Trim();
-        if (prompt.Length == 0) return;
-        AppSettings s = AppSettings.Current;
-        List<string> recent = AiRecent;
-        recent.RemoveAll(p => string.Equals(p, prompt, StringComparison.OrdinalIgnoreCase));
-        recent.Insert(0, prompt);
-        if (recent.Count > 8) recent.RemoveRange(8, recent.Count - 8);
-        if (kind == AiKind.Edit) s.AiEditPrompts = recent; else s.AiVideoPrompts = recent;
-        s.Save();
+        if (prompt.Length > 0) AiService.RememberPrompt(kind, prompt);
+        else if (kind == AiKind.Video) prompt = AiService.DefaultVideoPrompt;
+        else return;
         if (host == null) { ShowFlash("AI needs the tray app"); return; }
         // The tray app owns the image from here.
         host.RunAi(RenderSelection(), kind, prompt);

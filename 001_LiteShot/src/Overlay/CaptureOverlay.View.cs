@@ -509,13 +509,30 @@ internal sealed partial class CaptureOverlay
         float y = sel.Bottom + gap;
         if (y + size.Height > screen.Bottom - 4) y = sel.Top - gap - size.Height;
         if (y < screen.Top + 4) y = sel.Bottom - gap - size.Height;
-        // Inside the selection the bar keeps clear of the tools.
-        if (new RectangleF(x, y, size.Width, size.Height).IntersectsWith(tools.Bounds))
-            x = tools.Bounds.Left - gap - size.Width;
-        x = Math.Clamp(x, screen.Left + 4, Math.Max(screen.Left + 4, screen.Right - size.Width - 4));
-        y = Math.Clamp(y, screen.Top + 4, Math.Max(screen.Top + 4, screen.Bottom - size.Height - 4));
+        PointF at = KeepClear(new PointF(x, y), size, screen, gap, tools.Bounds);
         actions.Anchor = sel;
-        actions.Layout(new PointF(MathF.Round(x), MathF.Round(y)), S);
+        actions.Layout(new PointF(MathF.Round(at.X), MathF.Round(at.Y)), S);
+    }
+
+    /// <summary>
+    /// A bar's place kept on the screen and a gap clear of the other bars: where it is, else
+    /// beside one of them at the same height, else above or below one of them at the same x;
+    /// where it is when none of those is clear.
+    /// </summary>
+    private static PointF KeepClear(PointF at, SizeF size, Rectangle screen, float gap, params RectangleF[] others)
+    {
+        PointF OnScreen(float x, float y) => new(
+            Math.Clamp(x, screen.Left + 4, Math.Max(screen.Left + 4, screen.Right - size.Width - 4)),
+            Math.Clamp(y, screen.Top + 4, Math.Max(screen.Top + 4, screen.Bottom - size.Height - 4)));
+        PointF home = OnScreen(at.X, at.Y);
+        IEnumerable<PointF> places = others.SelectMany(o => new[]
+        {
+            OnScreen(o.Left - gap - size.Width, at.Y), OnScreen(o.Right + gap, at.Y),
+            OnScreen(at.X, o.Bottom + gap), OnScreen(at.X, o.Top - gap - size.Height),
+        }).Prepend(home);
+        foreach (PointF p in places)
+            if (!others.Any(o => RectangleF.Inflate(o, gap, gap).IntersectsWith(new RectangleF(p, size)))) return p;
+        return home;
     }
 
     /// <summary>Inside the bars (their gaps too) or an open panel; never while the chrome is

@@ -54,12 +54,12 @@ internal sealed partial class CaptureOverlay : Form
     /// </summary>
     private Toolbar BuildActionsBar() => new Toolbar(vertical: false)
         .Group(scrollButton = ActionButton("Scrolling capture", "S", Icons.ScrollCapture, StartScrollCapture, "Scroll"))
-        .Group(ActionButton("Upload and copy link", "Ctrl+D", Icons.Upload, () => DoUpload(UploadKind.Link), "Upload"),
+        .Group(ActionButton("Upload and copy link", "Ctrl+D", Icons.Upload, UploadLink, "Upload"),
                shareButton = ActionButton("Share", null, Icons.Share, ShowShareMenu),
-               ActionButton("Search similar images", "Ctrl+K", Icons.Search, () => DoUpload(UploadKind.Search), "Search"),
+               ActionButton("Search similar images", "Ctrl+K", Icons.Search, SearchImage, "Search"),
                ActionButton("Print", "Ctrl+P", Icons.Print, DoPrint))
-        .Group(aiEditButton = ActionButton("Edit with AI", "SyncNode", Icons.Sparkles, () => OpenAiPrompt(AiKind.Edit), "AI edit"),
-               aiVideoButton = ActionButton("Make a video", "SyncNode", Icons.Video, () => OpenAiPrompt(AiKind.Video), "Video"),
+        .Group(aiEditButton = ActionButton("Edit with AI", "SyncNode", Icons.Sparkles, AiEdit, "AI edit"),
+               aiVideoButton = ActionButton("Make a video", "SyncNode", Icons.Video, AiVideo, "Video"),
                ActionButton("Ask AI about it", "Ctrl+Shift+A", Icons.AskAi, AskAi, "Ask AI"))
         .Group(ActionButton("Pin to screen", "Ctrl+T", Icons.Pin, DoPin, "Pin"),
                ActionButton("Copy text (OCR)", "Ctrl+Shift+C", Icons.Ocr, DoOcr, "Copy text"),
@@ -92,6 +92,8 @@ internal sealed partial class CaptureOverlay : Form
         if (paletteOpen) InvalidateRect(paletteRect, 2);   // Number's size rows appear or go
         // Hover state is recomputed at the current mouse position so it matches the new tool.
         UpdateHover(mouse);
+        // The text ribbon shows or hides with the Text tool at once, not on the next mouse move.
+        UpdateView();
     }
 
     // --- color and size palette -------------------------------------------

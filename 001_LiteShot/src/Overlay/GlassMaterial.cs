@@ -262,8 +262,9 @@ internal sealed class GlassMaterial : IDisposable
             if (lit.IntersectsWith(Rectangle.Ceiling(r)))
             {
                 // A nested save intersects the clip with both the panel and the selection, so only
-                // the lit part is repainted bright.
-                var save = g.Save(); g.SetClip(lit, CombineMode.Intersect); Backdrop(g, blurBright, r); g.Restore(save);
+                // the lit part is repainted bright. The selection is cut to the panel first: Mono's
+                // libgdiplus refuses a clip mask as tall as a long page's selection.
+                var save = g.Save(); g.SetClip(Rectangle.Intersect(lit, Rectangle.Ceiling(r)), CombineMode.Intersect); Backdrop(g, blurBright, r); g.Restore(save);
             }
         }
 
