@@ -154,12 +154,14 @@ namespace LiteShot
             // Lookup order: loaded private families first, ignoring case; then a system font by
             // name, which counts only when the family made reports that name back (Windows throws
             // ArgumentException for a missing one, Mono silently substitutes another). A null or
-            // empty name, or a name found in neither place, ends at Ui.SemiboldFamily.
+            // empty name, or a name found in neither place, ends at Ui.SemiboldFamily. A loaded
+            // family text can't be measured in is passed over (Mono's libgdiplus makes fonts of a
+            // private collection's families but can't measure or draw with them).
             if (!string.IsNullOrEmpty(name))
             {
                 lock (gate)
                     foreach (var f in privateFamilies)
-                        if (string.Equals(f.Name, name, StringComparison.OrdinalIgnoreCase))
+                        if (string.Equals(f.Name, name, StringComparison.OrdinalIgnoreCase) && Drawable(f))
                             return f;
                 try
                 {
@@ -171,6 +173,20 @@ namespace LiteShot
                 catch (ArgumentException) { /* not installed */ }
             }
             return Ui.SemiboldFamily;
+        }
+
+        /// <summary>Whether a font of the family, in its first style, gives a line height.</summary>
+        private static bool Drawable(FontFamily family)
+        {
+            try
+            {
+                var style = new[] { FontStyle.Regular, FontStyle.Bold, FontStyle.Italic, FontStyle.Bold | FontStyle.Italic }
+                    .FirstOrDefault(family.IsStyleAvailable);
+                using var font = new Font(family, 12, style);
+                font.GetHeight();
+                return true;
+            }
+            catch (ArgumentException) { return false; }
         }
 
         /// <summary>

@@ -722,8 +722,10 @@ internal sealed partial class CaptureOverlay
                 return true;
             case Keys.Control | Keys.V:
                 // CRLF and lone CR are both turned into '\n', the only line break this editor
-                // uses.
-                if (Clipboard.ContainsText()) InsertText(Clipboard.GetText().Replace("\r\n", "\n").Replace('\r', '\n'));
+                // uses. A clipboard that can't be read (Mono fails on an owner that answers every
+                // format with its text) leaves the text as it was.
+                try { if (Clipboard.ContainsText()) InsertText(Clipboard.GetText().Replace("\r\n", "\n").Replace('\r', '\n')); }
+                catch { /* unreadable clipboard */ }
                 return true;
         }
         return false;
