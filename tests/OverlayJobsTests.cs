@@ -121,6 +121,35 @@ public class OverlayJobsTests : IDisposable
         Assert.True(Field<TextShape?>(next, "editing")!.Bold);
     });
 
+    // --- J20 find on screen -------------------------------------------------------
+
+    [Fact]
+    public void FindOnScreen_OutlinesTheWordReadInTheSelection_AgainWhenReopened() => Sta(() =>
+    {
+        var shot = Solid(600, 160, Color.White);
+        using (var g = Graphics.FromImage(shot))
+        using (var font = new Font(FontFamily.GenericSansSerif, 34, GraphicsUnit.Pixel))
+        {
+            g.TextRenderingHint = TextRenderingHint.AntiAliasGridFit;
+            g.DrawString("Please pay the invoice", font, Brushes.Black, 30, 50);
+        }
+        using var o = Open(shot, new Rectangle(0, 0, 600, 160));
+        _ = o.Handle;   // the scan's result comes back through BeginInvoke
+
+        Assert.True(Press(o, Keys.Control | Keys.F));
+        Field<TextBox>(o, "findBox").Text = "invoice";
+        Assert.True(Pump(() => Field<List<RectangleF>>(o, "findHits").Count > 0, 15), "nothing was found");
+        var hit = Rectangle.Round(Assert.Single(Field<List<RectangleF>>(o, "findHits")));
+        Assert.True(hit.Left > 250 && hit.Top < 70 && hit.Bottom > 75, $"the hit is at {hit}");
+
+        // Closed and opened again over the same selection, the query still in the box finds the
+        // word again from the scan already read.
+        Assert.True(Press(o, Keys.Escape));
+        Assert.Empty(Field<List<RectangleF>>(o, "findHits"));
+        Assert.True(Press(o, Keys.Control | Keys.F));
+        Assert.Equal(hit, Rectangle.Round(Assert.Single(Field<List<RectangleF>>(o, "findHits"))));
+    });
+
     // --- J21 hide personal info ---------------------------------------------------
 
     [Fact]

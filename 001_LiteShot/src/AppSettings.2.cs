@@ -17,8 +17,8 @@ sealed class AppSettings
     static string FilePath => Path.Combine(Directory, "settings.json");
 
     /// <summary>
-    /// A missing, unreadable or malformed file, or a JSON null, silently yields defaults, so a
-    /// corrupt settings file resets every preference.
+    /// A missing, unreadable or malformed file, or a JSON null, silently yields defaults; a file
+    /// that fails to load is first copied to settings.json.bad, so the next save doesn't destroy it.
     /// </summary>
     static AppSettings Load()
     {
@@ -27,7 +27,7 @@ sealed class AppSettings
             if (File.Exists(FilePath))
                 return JsonSerializer.Deserialize<AppSettings>(File.ReadAllText(FilePath), Options) ?? new();
         }
-        catch { }
+        catch { try { File.Copy(FilePath, FilePath + ".bad", true); } catch { } }
         return new AppSettings();
     }
 

@@ -158,7 +158,8 @@ namespace LiteShot
         /// Keys missing from the file keep their initializer values, because the parameterless
         /// constructor runs before the JSON is applied, and unknown keys are ignored. A missing
         /// file, a read failure, malformed JSON or a literal null document all yield a fresh
-        /// default object, so loading never throws.
+        /// default object, so loading never throws. A file that fails to load is first copied to
+        /// settings.json.bad, so the next save doesn't destroy what it held.
         /// </summary>
         private static AppSettings Load()
         {
@@ -168,7 +169,7 @@ namespace LiteShot
                 if (File.Exists(path))
                     return JsonSerializer.Deserialize<AppSettings>(File.ReadAllText(path), Options) ?? new();
             }
-            catch { }
+            catch { try { File.Copy(FilePath, FilePath + ".bad", true); } catch { } }
             return new();
         }
 

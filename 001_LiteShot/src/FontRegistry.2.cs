@@ -101,8 +101,14 @@ static class FontRegistry
         }
     }
 
-    public static IEnumerable<string> InstalledFamilies =>
-        new InstalledFontCollection().Families.Select(f => f.Name);
+    public static IEnumerable<string> InstalledFamilies
+    {
+        get
+        {
+            using var installed = new InstalledFontCollection();
+            return installed.Families.Select(f => { using (f) return f.Name; }).ToList();
+        }
+    }
 
     public static FontFamily Resolve(string? name)
     {

@@ -145,8 +145,16 @@ namespace LiteShot
         }
 
         /// <summary>Installed system families (the OS list, not ours).</summary>
-        public static IEnumerable<string> InstalledFamilies =>
-            new InstalledFontCollection().Families.Select(f => f.Name);
+        public static IEnumerable<string> InstalledFamilies
+        {
+            get
+            {
+                // The collection and each family it hands out hold native handles, freed here once
+                // the names are read.
+                using var installed = new InstalledFontCollection();
+                return installed.Families.Select(f => { using (f) return f.Name; }).ToList();
+            }
+        }
 
         /// <summary>Best family for a name, falling back to the default.</summary>
         public static FontFamily Resolve(string? name)

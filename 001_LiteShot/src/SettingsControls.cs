@@ -355,6 +355,13 @@ sealed class SettingRow : Panel
         base.OnFontChanged(e);
     }
 
+    protected override void Dispose(bool disposing)
+    {
+        // The cached font is the row's own, so it goes with the row.
+        if (disposing) smallFont?.Dispose();
+        base.Dispose(disposing);
+    }
+
     protected override void OnLayout(LayoutEventArgs levent)
     {
         base.OnLayout(levent);

@@ -424,7 +424,7 @@ internal sealed class TrayApp : ApplicationContext
                 // menu shows only the first 10 of them.
                 if (Settings.Uploads.Count > 25) Settings.Uploads.RemoveRange(25, Settings.Uploads.Count - 25);
                 Settings.Save();
-                TrySetClipboardText(url);
+                bool copied = TrySetClipboardText(url);
                 switch (kind)
                 {
                     case UploadKind.Search:
@@ -435,7 +435,7 @@ internal sealed class TrayApp : ApplicationContext
                         ImageOutput.OpenUrl(string.Format(shareTemplate, Uri.EscapeDataString(url)));
                         break;
                     default:
-                        Notify($"Link copied · deletes in {Uploader.Describe(lifetime)}",
+                        Notify($"{(copied ? "Link copied" : "Uploaded")} · deletes in {Uploader.Describe(lifetime)}",
                                "Encrypted. Only people with this link can open it.",
                                onClick: () => ImageOutput.OpenUrl(url));
                         break;
@@ -445,6 +445,7 @@ internal sealed class TrayApp : ApplicationContext
             {
                 // Upload failed: fall back to the clipboard so the screenshot can still be
                 // pasted anywhere.
+                string fallback = " The screenshot was copied to the clipboard instead.";
                 try
                 {
                     // The fallback rebuilds a bitmap from the PNG bytes, because the original
@@ -453,8 +454,8 @@ internal sealed class TrayApp : ApplicationContext
                     using var img = new System.Drawing.Bitmap(ms);
                     ImageOutput.CopyToClipboard(img);
                 }
-                catch { }
-                Notify("Upload failed", ex.Message + " The screenshot was copied to the clipboard instead.", error: true);
+                catch { fallback = ""; }
+                Notify("Upload failed", ex.Message + fallback, error: true);
             }
         }
         finally { uploadsInFlight--; }

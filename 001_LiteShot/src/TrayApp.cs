@@ -668,8 +668,9 @@ internal sealed class TrayApp : ApplicationContext
             // Keeps at most 25 records; with 26, RemoveRange(25, 1) drops the oldest.
             if (Settings.Uploads.Count > 25) Settings.Uploads.RemoveRange(25, Settings.Uploads.Count - 25);
             Settings.Save();
-            // The link is copied for every kind, search and share included.
-            TrySetClipboardText(url);
+            // The link is copied for every kind, search and share included; the balloon says so only
+            // when the clipboard took it.
+            bool copied = TrySetClipboardText(url);
 
             switch (kind)
             {
@@ -681,23 +682,25 @@ internal sealed class TrayApp : ApplicationContext
                     ImageOutput.OpenUrl(string.Format(shareTemplate, Uri.EscapeDataString(url)));
                     break;
                 default:
-                    Notify("Link copied · deletes in " + Uploader.Describe(lifetime),
+                    Notify((copied ? "Link copied" : "Uploaded") + " · deletes in " + Uploader.Describe(lifetime),
                            "Encrypted. Only people with this link can open it.", () => ImageOutput.OpenUrl(url));
                     break;
             }
         }
         catch (Exception ex)
         {
+            string fallback = " The screenshot was copied to the clipboard instead.";
             try
             {
                 // The image was already disposed, so the fallback copy is rebuilt from the PNG
-                // bytes. A failure there is ignored so the upload error is still reported.
+                // bytes. A failure there only drops the clipboard line, so the upload error is
+                // still reported.
                 using var ms = new MemoryStream(png);
                 using var img = new Bitmap(ms);
                 ImageOutput.CopyToClipboard(img);
             }
-            catch { /* ignore */ }
-            Notify("Upload failed", ex.Message + " The screenshot was copied to the clipboard instead.", error: true);
+            catch { fallback = ""; }
+            Notify("Upload failed", ex.Message + fallback, error: true);
         }
         finally
         {

@@ -94,10 +94,10 @@ internal static class Pixels
             return;
         }
 
-        // Any horizontal shrink takes the area path for both axes. A vertical scale that enlarges
-        // still works there, because cells smaller than a pixel get fractional coverage. For
-        // example, 640x480 into 320x240 averages 2x2 blocks.
-        if (sw < window.Width)
+        // A shrink on either axis takes the area path for both axes. An axis that enlarges still
+        // works there, because cells smaller than a pixel get fractional coverage. For example,
+        // 640x480 into 320x240 averages 2x2 blocks.
+        if (sw < window.Width || sh < window.Height)
         {
             var means = CellMeans(
                 bgra,

@@ -273,12 +273,15 @@ internal sealed partial class CaptureOverlay : Form
     /// fonts, every installed family behind a submenu, and a way to add a font file.</summary>
     private void ShowFontMenu()
     {
-        // Section headers are disabled items, so they show as labels and cannot be picked.
-        ToolStripMenuItem Header(string text) => new(text)
+        // Section headers are disabled items, so they show as labels and cannot be picked. Each
+        // item's own font goes with it when the closed menu is disposed.
+        ToolStripMenuItem Header(string text)
         {
-            Enabled = false,
-            Font = new Font("Segoe UI Semibold", 8.5f)
-        };
+            var headerFont = new Font("Segoe UI Semibold", 8.5f);
+            var item = new ToolStripMenuItem(text) { Enabled = false, Font = headerFont };
+            item.Disposed += (_, _) => headerFont.Dispose();
+            return item;
+        }
         HideTooltip();
         var menu = NewMenu();
         var current = StyleSource.FamilyName;
@@ -291,7 +294,12 @@ internal sealed partial class CaptureOverlay : Form
                 Checked = string.Equals(family, current, StringComparison.OrdinalIgnoreCase),
                 Padding = new Padding(2, 3, 2, 3)
             };
-            try { item.Font = new Font(FontRegistry.Resolve(family), menu.Font.Size); }
+            try
+            {
+                var itemFont = new Font(FontRegistry.Resolve(family), menu.Font.Size);
+                item.Font = itemFont;
+                item.Disposed += (_, _) => itemFont.Dispose();
+            }
             catch (ArgumentException) { }
             return item;
         }

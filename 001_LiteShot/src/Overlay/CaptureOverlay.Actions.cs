@@ -272,6 +272,9 @@ internal sealed partial class CaptureOverlay
         }
         // Set before the success check, so a failed scan is reported once and not retried.
         privacyApplied = true;
+        // Repainted whatever the scan found, or when it failed, so the button leaves its pending
+        // look.
+        InvalidateRect(hidePersonalButton.Bounds, 3);
 
         if (!privacyScan.IsCompletedSuccessfully)
         {
@@ -279,8 +282,6 @@ internal sealed partial class CaptureOverlay
             return;
         }
         List<BlurShape> found = privacyScan.Result.Select(PersonalInfo.BlurFor).ToList();
-        // Repainted even when nothing was found, so the button leaves its pending look.
-        InvalidateRect(hidePersonalButton.Bounds, 3);
         if (found.Count == 0)
             return;
         // Inserted at the front of the shape list, so hand-drawn annotations stay on top of the

@@ -545,8 +545,9 @@ internal sealed partial class CaptureOverlay : Form
     // Reads the text in the selection once, in the background, and keeps the result.
     private void StartFindScan()
     {
-        // A scan whose area covers the selection is reused, even one still running or failed.
-        if (findScan != null && findScanArea.Contains(sel)) return;
+        // A scan whose area covers the selection is reused, even one still running or failed, and
+        // searched again for the text still in the box.
+        if (findScan != null && findScanArea.Contains(sel)) { UpdateFindHits(); return; }
         // Clipped to the captured image; areas under 4 pixels on a side are not read.
         var area = Rectangle.Intersect(sel, new Rectangle(Point.Empty, shot.Size));
         if (area.Width < 4 || area.Height < 4) return;

@@ -73,11 +73,20 @@ internal sealed class TextShape : Annotation
             if (font is null || key != fontKey)
             {
                 // Overlay coordinates are physical pixels, so the size is in pixels.
+                // The replaced font is this shape's own (a copy makes its own), so it is disposed.
+                font?.Dispose();
                 font = new System.Drawing.Font(Family, Math.Max(4f, Size), st, System.Drawing.GraphicsUnit.Pixel);
                 fontKey = key;
             }
             return font;
         }
+    }
+
+    public override Annotation Clone()
+    {
+        var c = (TextShape)base.Clone();
+        c.font = null;
+        return c;
     }
 
     /// <summary>

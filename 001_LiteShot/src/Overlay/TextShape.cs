@@ -96,12 +96,21 @@ internal sealed class TextShape : Annotation
             if (font == null || key != fontKey)
             {
                 // Pixel units make the font's em size equal Size; sizes below 4 are raised to 4
-                // for this Font.
+                // for this Font. The one it replaces is this shape's own (a copy makes its own),
+                // so it is disposed.
+                font?.Dispose();
                 font = new Font(Family, Math.Max(4, Size), style, GraphicsUnit.Pixel);
                 fontKey = key;
             }
             return font;
         }
+    }
+
+    public override Annotation Clone()
+    {
+        var c = (TextShape)base.Clone();
+        c.font = null;
+        return c;
     }
 
     /// <summary>
