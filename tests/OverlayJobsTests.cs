@@ -52,6 +52,17 @@ public class OverlayJobsTests : IDisposable
         Call(o, "OnMouseUp", new MouseEventArgs(MouseButtons.Left, 1, p.X, p.Y, 0));
     }
 
+    /// <summary>A white picture with one line of black text at (30, y), for OCR to read.</summary>
+    static Bitmap Printed(int w, int h, string text, int y)
+    {
+        var shot = Solid(w, h, Color.White);
+        using var g = Graphics.FromImage(shot);
+        using var font = new Font(FontFamily.GenericSansSerif, 34, GraphicsUnit.Pixel);
+        g.TextRenderingHint = TextRenderingHint.AntiAliasGridFit;
+        g.DrawString(text, font, Brushes.Black, 30, y);
+        return shot;
+    }
+
     /// <summary>Typed characters, as the window's KeyPress delivers them.</summary>
     static void Type(CaptureOverlay o, string text)
     {
@@ -126,14 +137,7 @@ public class OverlayJobsTests : IDisposable
     [Fact]
     public void FindOnScreen_OutlinesTheWordReadInTheSelection_AgainWhenReopened() => Sta(() =>
     {
-        var shot = Solid(600, 160, Color.White);
-        using (var g = Graphics.FromImage(shot))
-        using (var font = new Font(FontFamily.GenericSansSerif, 34, GraphicsUnit.Pixel))
-        {
-            g.TextRenderingHint = TextRenderingHint.AntiAliasGridFit;
-            g.DrawString("Please pay the invoice", font, Brushes.Black, 30, 50);
-        }
-        using var o = Open(shot, new Rectangle(0, 0, 600, 160));
+        using var o = Open(Printed(600, 160, "Please pay the invoice", 50), new Rectangle(0, 0, 600, 160));
         _ = o.Handle;   // the scan's result comes back through BeginInvoke
 
         Assert.True(Press(o, Keys.Control | Keys.F));
@@ -155,15 +159,8 @@ public class OverlayJobsTests : IDisposable
     [Fact]
     public void HidePersonalInfo_BlursTheAddressOcrFinds_AndOffRemovesOnlyItsOwnBlurs() => Sta(() =>
     {
-        var shot = Solid(700, 200, Color.White);
-        using (var g = Graphics.FromImage(shot))
-        using (var font = new Font(FontFamily.GenericSansSerif, 34, GraphicsUnit.Pixel))
-        {
-            g.TextRenderingHint = TextRenderingHint.AntiAliasGridFit;
-            g.DrawString("Write to jane.doe@example.com", font, Brushes.Black, 30, 70);
-        }
         var sel = new Rectangle(0, 0, 700, 200);
-        using var o = Open(shot, sel);
+        using var o = Open(Printed(700, 200, "Write to jane.doe@example.com", 70), sel);
         _ = o.Handle;   // the scan's result comes back through BeginInvoke
         var shapes = Field<List<Annotation>>(o, "shapes");
         var byHand = new BlurShape { A = new PointF(600, 10), B = new PointF(690, 40), Size = 8 };
