@@ -22,7 +22,7 @@ internal static class Pixels
         // Overlap is worked out once per axis, so a cell's pixels are its column list crossed with
         // its row list, and each pixel's weight is its horizontal overlap times its vertical
         // overlap.
-        var cover = Coverage(left, cellW, cols, width);
+        var colCover = Coverage(left, cellW, cols, width);
         var rowCover = Coverage(top, cellH, rows, height);
         var outMeans = new float[cols * rows * 3];
 
@@ -37,7 +37,7 @@ internal static class Pixels
                 foreach (var (py, hy) in rowCover[row])
                 {
                     var rowOffset = py * stride;
-                    foreach (var (px, hx) in cover[col])
+                    foreach (var (px, hx) in colCover[col])
                     {
                         double w = hx * hy;
                         var i = rowOffset + px * 4;

@@ -24,12 +24,12 @@ public static class ShieldBlur
 
     private const string Label = "garmevio-shield-v4.2";
     /// <summary>
-    /// Pull is how far each cell moves toward the in-shape mean. Floor is the smallest cell in
+    /// Pull is how far each cell moves toward the in-shape mean. MinCell is the smallest cell in
     /// pixels. Grain and Noise are the half-ranges of the per-cell and per-pixel offsets, and
     /// Quantise is the rounding step for cells.
     /// </summary>
     private const double Pull = 0.45;
-    private const float Floor = 12f;
+    private const float MinCell = 12f;
     private const int Grain = 6;
     private const double Quantise = 10d;
     private const float BlurAmount = 0.6f;
@@ -62,8 +62,8 @@ public static class ShieldBlur
         if (sw < 2 || sh < 2 || region.Width <= 0 || region.Height <= 0) return null;
 
         // The grid is square so the cells stay round whatever the region's shape.
-        var cell = MathF.Max(Floor, MathF.Max(brush / 6f, Math.Min(sw, sh) / 8f));
-        // Cell size is the largest of Floor, brush / 6 and an eighth of the shorter side. A
+        var cell = MathF.Max(MinCell, MathF.Max(brush / 6f, Math.Min(sw, sh) / 8f));
+        // Cell size is the largest of MinCell, brush / 6 and an eighth of the shorter side. A
         // 200x100 box with no brush gives cell 12.5 and a grid of 17 by 9. The extra column and
         // row absorb the random offset.
         var gridW = Math.Max(2, (int)MathF.Ceiling(sw / cell) + 1);
@@ -117,17 +117,17 @@ public static class ShieldBlur
         {
             // Grain is one value in -6..6 per cell, taken from the cell's first byte and applied
             // to every channel. Channels 1 and 2 add a further -1..1 from their own bytes.
-            var grain = stream[8 + i * 3] % (2 * (int)Grain + 1) - (int)Grain;
+            var grain = stream[8 + i * 3] % (2 * Grain + 1) - Grain;
             for (var c = 0; c < 3; c++)
             {
                 var v = cells[i * 3 + c];
                 if (count > 0) v = ToByte(v + Pull * (sum[c] - v));
-                var colour = grain + (c == 0 ? 0 : stream[8 + i * 3 + c] % 3 - 1);
+                var offset = grain + (c == 0 ? 0 : stream[8 + i * 3 + c] % 3 - 1);
                 // For example, a cell at 100 with an in-shape mean of 200 is pulled to 145. Grain
                 // 3 makes that 148, which rounds to 150 on the 10-step scale, then clamps to
                 // 0..255.
                 cells[i * 3 + c] = Math.Clamp(
-                    Math.Floor((v + colour) / Quantise + 0.5) * Quantise,
+                    Math.Floor((v + offset) / Quantise + 0.5) * Quantise,
                     0,
                     255);
             }
@@ -178,7 +178,7 @@ public static class ShieldBlur
         for (var i = 0; i < sw * sh; i++)
         {
             // Same noise on all three channels.
-            var n = stream[noiseAt + i] % (2 * (int)Noise + 1) - (int)Noise;
+            var n = stream[noiseAt + i] % (2 * Noise + 1) - Noise;
             // The planes hold R, G, B, so planes[2] goes to byte 0 to restore BGRA order. Noise n
             // is shared by all three channels. Mask coverage 0..1 becomes alpha 0..255.
             output[i * 4] = (byte)Math.Clamp(ToByte(planes[2][i]) + n, 0, 255);

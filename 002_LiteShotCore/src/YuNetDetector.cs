@@ -135,24 +135,24 @@ public sealed class YuNetDetector : IDisposable
     List<(DetectedFace Face, bool Weak)> Run(byte[] pixels, int width, int height, int stride, Pass p) =>
         DetectAt(pixels, width, height, stride, p.Window, p.Sw, p.Sh,
                  p.ProfileScore > 0 ? Math.Min(p.MinScore, p.ProfileScore) : p.MinScore)
-           .Where(f => { var w = f.Box; var edge = p.Window.Left > 0 && w.Left < p.Window.Left + 2
-                || p.Window.Top > 0 && w.Top < p.Window.Top + 2
-                || p.Window.Right < width && w.Right > p.Window.Right - 2
-                || p.Window.Bottom < height && w.Bottom > p.Window.Bottom - 2;
+           .Where(f => { var box = f.Box; var edge = p.Window.Left > 0 && box.Left < p.Window.Left + 2
+                || p.Window.Top > 0 && box.Top < p.Window.Top + 2
+                || p.Window.Right < width && box.Right > p.Window.Right - 2
+                || p.Window.Bottom < height && box.Bottom > p.Window.Bottom - 2;
                   // Edges are only checked where the window lies inside the image, since a
                   // neighbouring tile sees those faces whole; a face detected at the lowered
                   // threshold stays only if it is turned by at least ProfileTurn.
-                  return !edge && w.Height <= p.MaxFace && (f.Score >= p.MinScore || MathF.Abs(f.Turn) >= ProfileTurn); })
+                  return !edge && box.Height <= p.MaxFace && (f.Score >= p.MinScore || MathF.Abs(f.Turn) >= ProfileTurn); })
            .Select(f => (f, f.Score < p.MinScore)).ToList();
 
     /// <summary>Mirrors the area around a weak face and looks for the face again in the mirror image,
     /// where it must overlap the reflected box. Done per candidate rather than on the whole frame.</summary>
     bool Confirmed(byte[] pixels, int width, int height, int stride, DetectedFace candidate)
     {
-        var w = candidate.Box;
+        var box = candidate.Box;
         // Growing the box by 0.75 of its size on each side gives a crop about 2.5 times the face,
         // clipped to the image.
-        var crop = Rectangle.Intersect(Rectangle.Round(RectangleF.Inflate(w, w.Width * 0.75f, w.Height * 0.75f)),
+        var crop = Rectangle.Intersect(Rectangle.Round(RectangleF.Inflate(box, box.Width * 0.75f, box.Height * 0.75f)),
                                        new Rectangle(0, 0, width, height));
         // A crop under 8 pixels on a side counts as unconfirmed.
         if (crop.Width < 8 || crop.Height < 8) return false;
@@ -164,14 +164,14 @@ public sealed class YuNetDetector : IDisposable
                                  mirror, (y * crop.Width + x) * 4, 4);
 
         // Scaled so the face is about 100 pixels tall, within a quarter to double size.
-        var scale = Math.Clamp(100f / w.Height, 0.25f, 2f);
+        var scale = Math.Clamp(100f / box.Height, 0.25f, 2f);
         // A 40-pixel face asks for scale 2.5, clamped to 2, so a 100×100 crop becomes 200×200.
         var mw = Math.Max(1, (int)MathF.Round(crop.Width * scale));
         var mh = Math.Max(1, (int)MathF.Round(crop.Height * scale));
 
         // With crop X 100 and width 100, a box spanning 150 to 180 reflects to 20 to 50 in crop
         // coordinates.
-        var mirrored = new RectangleF(crop.Right - w.Right, w.Y - crop.Y, w.Width, w.Height);
+        var mirrored = new RectangleF(crop.Right - box.Right, box.Y - crop.Y, box.Width, box.Height);
         // The window starts at the origin, so found boxes are in crop coordinates like the
         // reflected box.
         return DetectAt(mirror, crop.Width, crop.Height, crop.Width * 4, new Rectangle(0, 0, crop.Width, crop.Height), mw, mh, MirrorScore)
