@@ -231,8 +231,8 @@ internal static class Icons
         // bottom-right squares use full ink, and the other diagonal uses the dim brush.
         foreach ((float x, float y, bool filled) in new[]{ (9.3f, 6.5f, true), (12.2f, 9.4f, true), (12.2f, 6.5f, false), (9.3f, 9.4f, false) })
         {
-            using GraphicsPath glyph = Round(x, y, 2.5f, 2.5f, 0.5f);
-            g.FillPath(filled ? f : dim, glyph);
+            using GraphicsPath square = Round(x, y, 2.5f, 2.5f, 0.5f);
+            g.FillPath(filled ? f : dim, square);
         }
     }
 
@@ -262,22 +262,22 @@ internal static class Icons
     {
         Rotated(g, 45f, () =>
         {
-            using GraphicsPath nib = new();
+            using GraphicsPath handle = new();
             // The handle is a quadrilateral that narrows from 3.2 units wide at the top to 2.4
             // where it meets the tuft.
-            nib.AddLine(10.4f, 1.8f, 13.6f, 1.8f);
-            nib.AddLine(13.6f, 1.8f, 13.2f, 9.6f);
-            nib.AddLine(13.2f, 9.6f, 10.8f, 9.6f);
-            nib.CloseFigure();
-            g.DrawPath(p, nib);
-            using GraphicsPath band = new();
+            handle.AddLine(10.4f, 1.8f, 13.6f, 1.8f);
+            handle.AddLine(13.6f, 1.8f, 13.2f, 9.6f);
+            handle.AddLine(13.2f, 9.6f, 10.8f, 9.6f);
+            handle.CloseFigure();
+            g.DrawPath(p, handle);
+            using GraphicsPath tuft = new();
             // The tuft's flat top (9.6 to 14.4) is wider than the handle. Two mirrored curves
             // bring it to a point at (12, 18.8).
-            band.AddLine(9.6f, 9.6f, 14.4f, 9.6f);
-            band.AddBezier(14.4f, 9.6f, 15.6f, 13.6f, 14.2f, 16.6f, 12f, 18.8f);
-            band.AddBezier(12f, 18.8f, 9.8f, 16.6f, 8.4f, 13.6f, 9.6f, 9.6f);
-            band.CloseFigure();
-            g.FillPath(f, band);
+            tuft.AddLine(9.6f, 9.6f, 14.4f, 9.6f);
+            tuft.AddBezier(14.4f, 9.6f, 15.6f, 13.6f, 14.2f, 16.6f, 12f, 18.8f);
+            tuft.AddBezier(12f, 18.8f, 9.8f, 16.6f, 8.4f, 13.6f, 9.6f, 9.6f);
+            tuft.CloseFigure();
+            g.FillPath(f, tuft);
         });
         // dot stipple under the tip (the brush is tilted 45°, so its tip is bottom-left).
         foreach ((float x, float y, float r) in new[]{ (4.2f, 20.4f, 1.5f), (8.2f, 21.2f, 1.1f), (2.6f, 16.6f, 1.1f) })

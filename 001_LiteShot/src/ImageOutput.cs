@@ -66,16 +66,16 @@ internal static class ImageOutput
 	{
 		// Only innermost brace pairs match. "{yyyy}" becomes "2024"-style text, while a token that
 		// throws FormatException stays with its braces.
-		string png = Regex.Replace(pattern, @"\{([^{}]+)\}", m =>
+		string name = Regex.Replace(pattern, @"\{([^{}]+)\}", m =>
 		{
 			try { return time.ToString(m.Groups[1].Value, CultureInfo.InvariantCulture); }
 			catch (FormatException) { return m.Value; }
 		});
 		// A format such as "{HH:mm}" yields ':', which is replaced here, so "12:30" becomes
 		// "12_30".
-		foreach (char c in Path.GetInvalidFileNameChars()) png = png.Replace(c, '_');
+		foreach (char c in Path.GetInvalidFileNameChars()) name = name.Replace(c, '_');
 		// An all-blank or empty pattern falls back to "Screenshot".
-		return string.IsNullOrWhiteSpace(png) ? "Screenshot" : png.Trim();
+		return string.IsNullOrWhiteSpace(name) ? "Screenshot" : name.Trim();
 	}
 
 	/// <summary>Saves into the configured folder and returns the path. Never overwrites.</summary>

@@ -429,12 +429,12 @@ static class NameFinder
                 var bounds = lines[i][w].Bounds;
                 // The first word below the header near its left edge is the line's cell; a line
                 // whose first such word lies well right of the edge has none.
-                var top = Math.Max(header.Height, bounds.Height);
-                // With header and word both 20 high, top is 20: words left of edge minus 40 are
+                var height = Math.Max(header.Height, bounds.Height);
+                // With header and word both 20 high, height is 20: words left of edge minus 40 are
                 // skipped, and the first word past edge plus 100 means the line has no cell.
-                if (bounds.Top < header.Bottom || bounds.Left < left - 2 * top)
+                if (bounds.Top < header.Bottom || bounds.Left < left - 2 * height)
                     continue;
-                if (bounds.Left > left + Math.Max(5 * top, 48))
+                if (bounds.Left > left + Math.Max(5 * height, 48))
                     break;
                 // Both the accepted word and the too-far word end the scan, so each line gives at
                 // most its leftmost qualifying word.
@@ -446,7 +446,7 @@ static class NameFinder
         var spans = new List<(int, int, int)>();
         var lastTop = header.Top;
         var gap = 0f;
-        var width = float.NaN;
+        var columnLeft = float.NaN;
         // Cells are walked top-down so each fall is measured from the cell above.
         foreach (var entry in below.OrderBy(c => c.Bounds.Top))
         {
@@ -462,11 +462,11 @@ static class NameFinder
             if (fall > (gap == 0 ? 6 * height : Math.Max(2.5f * gap, 3 * height)))
                 break;                         // too far below the last cell to be its column's
             // Once the first cell fixes the column's edge, a cell off that edge ends the column.
-            if (!float.IsNaN(width) && Math.Abs(bounds.Left - width) > Math.Max(0.8f * height, 8))
+            if (!float.IsNaN(columnLeft) && Math.Abs(bounds.Left - columnLeft) > Math.Max(0.8f * height, 8))
                 break;
-            // Width holds the first cell's left edge; later cells are measured against it, not
+            // ColumnLeft holds the first cell's left edge; later cells are measured against it, not
             // against the header.
-            width = float.IsNaN(width) ? bounds.Left : width;
+            columnLeft = float.IsNaN(columnLeft) ? bounds.Left : columnLeft;
 
             // Gap keeps the largest fall so far, so one wide step loosens the limit for the rest
             // of the column.
@@ -474,9 +474,9 @@ static class NameFinder
             lastTop = bounds.Top;
             // A cell that is not a name still moves lastTop and gap on, so one odd cell does not
             // end the column; only name runs become spans.
-            var days = Run(lines[line], tokens[line], w, inColumn: true);
-            if (days > 0)
-                spans.Add((line, w, days));
+            var run = Run(lines[line], tokens[line], w, inColumn: true);
+            if (run > 0)
+                spans.Add((line, w, run));
         }
 
         // A single name under a header is not taken as a column.
@@ -648,9 +648,9 @@ static class NameFinder
             var split = raw.IndexOf("...", StringComparison.Ordinal);
             // A leader at position 0 is no cut, and then the single ellipsis character is tried;
             // "Smith....." becomes "Smith." and so breaks after.
-            var run = split > 0 ? split : raw.IndexOf('…');
-            if (run > 0)
-                raw = raw[..run] + ".";
+            var cut = split > 0 ? split : raw.IndexOf('…');
+            if (cut > 0)
+                raw = raw[..cut] + ".";
 
             // Whitespace goes first so that edge characters behind it are reached; "(Smith),"
             // yields Smith.

@@ -113,7 +113,7 @@ internal static class SyncNodeClient
     /// <summary>The raw JSON the last <see cref="ChatAsync"/> call received, for diagnosing the shape.</summary>
     internal static string? LastChatReply { get; private set; }
 
-    /// <summary>One chat turn. OpenAI's vocabulary in and out (#36).</summary>
+    /// <summary>One chat turn. OpenAI's vocabulary in and out.</summary>
     public static async Task<string> ChatAsync(string apiKey, string model, IReadOnlyList<object> messages, CancellationToken ct)
     {
         // max_tokens caps the reply at 1500 tokens.
@@ -140,7 +140,7 @@ internal static class SyncNodeClient
     }
 
     /// <summary>
-    /// Finds the answer in whatever shape the model returned it (#36).
+    /// Finds the answer in whatever shape the model returned it.
     /// OpenAI's chat shape comes first; otherwise the envelopes that nest a
     /// prediction are searched. Depth is bounded.
     /// </summary>
@@ -179,7 +179,7 @@ internal static class SyncNodeClient
             return null;
         }
 
-        // SyncNode's own envelope nests the raw prediction one level down (#36).
+        // SyncNode's own envelope nests the raw prediction one level down.
         foreach (var name in new[] { "prediction", "output", "data", "result" })
             if (e.TryGetProperty(name, out var nested) && AnswerIn(nested, depth + 1) is { } answer)
                 return answer;
@@ -189,7 +189,7 @@ internal static class SyncNodeClient
         return null;
     }
 
-    /// <summary>The account's balance, for the credit panel (#25).</summary>
+    /// <summary>The account's balance, for the credit panel.</summary>
     public static async Task<decimal?> BalanceAsync(string apiKey, CancellationToken ct = default)
     {
         // The key goes in the query string, escaped.
@@ -241,8 +241,7 @@ internal static class SyncNodeClient
         if (error is null)
         {
             // A short body is shown as it is; anything else by its status.
-            var preview = text.Length is > 0 and < 300 ? text : $"SyncNode answered HTTP {(int)response.StatusCode}.";
-            error = preview;
+            error = text.Length is > 0 and < 300 ? text : $"SyncNode answered HTTP {(int)response.StatusCode}.";
         }
         throw new SyncNodeException(error, (int)response.StatusCode);
     }
@@ -255,7 +254,7 @@ internal static class SyncNodeClient
             ? v.GetString() : null;
 
     // SyncNode ships two error vocabularies: an "error" field (a string or an
-    // object with a message) and a top-level message (#24, #36).
+    // object with a message) and a top-level message.
     static string? ErrorText(JsonElement root, bool onlyErrorFields = false)
     {
         if (root.ValueKind != JsonValueKind.Object) return null;
@@ -289,9 +288,9 @@ internal static class SyncNodeClient
                 if (s.StartsWith("http", StringComparison.OrdinalIgnoreCase) || s.StartsWith("data:", StringComparison.OrdinalIgnoreCase))
                     return s;
                 // An output can come back marshalled one level too high: a
-                // prediction is an array of URLs (wan-2.7-t2v, #29), and a
+                // prediction is an array of URLs (wan-2.7-t2v), and a
                 // FileOutput arrives as its JSON serialisation rather than as
-                // the bytes (wan-2.7-i2v, #30).
+                // the bytes (wan-2.7-i2v).
                 if (s.StartsWith('[') || s.StartsWith('{'))
                     try { using var inner = JsonDocument.Parse(s); return FirstUrl(inner.RootElement); }
                     catch (JsonException) { }

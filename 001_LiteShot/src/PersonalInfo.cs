@@ -148,7 +148,7 @@ internal static class PersonalInfo
 
         // Graphics.DrawImage forbids drawing a bitmap back onto itself, and a blur has to read its own
         // pixels to work out what to put instead.
-        using var source = (Bitmap)image.Clone(new Rectangle(Point.Empty, image.Size), image.PixelFormat);
+        using var source = image.Clone(new Rectangle(Point.Empty, image.Size), image.PixelFormat);
         using var g = Graphics.FromImage(image);
         g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
         // Every shape reads from the copy, so where blurs overlap a later one never picks up an

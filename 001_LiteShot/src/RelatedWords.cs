@@ -67,7 +67,7 @@ internal static class RelatedWords
             return null;
         var asking = asked.ToHashSet();
         // Senses within two steps above the ones asked about count as related too.
-        var ambiguous = asked.SelectMany(s => Ancestors(t, s, 2).Keys).ToHashSet();
+        var broader = asked.SelectMany(s => Ancestors(t, s, 2).Keys).ToHashSet();
 
         var seen = new Dictionary<string, bool>(StringComparer.Ordinal);
         // The closure owns the seen cache, so each query gets its own cache and a repeated word
@@ -84,7 +84,7 @@ internal static class RelatedWords
             {
                 // A sense passes if it is asked about, lies within two steps above one, or has an
                 // asked sense among its ancestors within Reach steps, meaning it lies beneath it.
-                if (!asking.Contains(sense) && !ambiguous.Contains(sense)
+                if (!asking.Contains(sense) && !broader.Contains(sense)
                     && !Ancestors(t, sense, Reach).Keys.Any(asking.Contains))
                     continue;
                 related = true;

@@ -144,7 +144,7 @@ internal sealed class ScrollStitcher
         // picked from a single pair of frames — and on either side of the scroll
         // origin the same motion changes a different set. Narrowing in that case
         // throws the overlap away (right detecting a scroll, left placing it
-        // blind, #38), so both stay fixed until an overlap confirms them.
+        // blind), so both stay fixed until an overlap confirms them.
         var (lo, hi) = (bandLo, bandHi);
         // Only true until the first accepted shift; after that every frame is compared over the
         // committed columns and band.
@@ -214,7 +214,7 @@ internal sealed class ScrollStitcher
         // so it can never reach the six matched rows it needs.
         for (int shift = 1; shift < hi - lo; shift++)
         {
-            int matched = 0, rejected = 0;
+            int matched = 0, compared = 0;
             // Row y of the later frame is compared with row y + shift of the earlier one, so
             // content moves up by shift rows.
             for (int y = lo; y < hi - shift; y++)
@@ -222,17 +222,16 @@ internal sealed class ScrollStitcher
                 // A row of a colour common to both frames says nothing about
                 // where this overlap starts.
                 if (b.Flat[y] && a.Flat[y + shift]) continue;
-                // Despite the name, this counts every compared row; the ratio below is taken over
-                // this count.
-                rejected++;
+                // This counts every compared row; the ratio below is taken over this count.
+                compared++;
                 if (b.Hashes[y] == a.Hashes[y + shift]) matched++;
             }
             // A shift with fewer than 6 matching rows is ignored however high its ratio, so a tiny
             // overlap at a large shift cannot win.
             if (matched < MinMatchedRows) continue;
-            // Here rejected is at least matched, which is at least 6, so the division is never by
+            // Here compared is at least matched, which is at least 6, so the division is never by
             // zero.
-            var match = (float)matched / rejected;
+            var match = (float)matched / compared;
             if (match < MinMatch) continue;
 
             // The first qualifying shift always wins. With an expected shift, a score within 0.02
@@ -240,11 +239,11 @@ internal sealed class ScrollStitcher
             // score must beat the best by more than 0.0001, with more matched rows breaking a tie.
             // E.g. expected 100, best 40 at 0.97 and shift 100 at 0.96: within 0.02 and nearer, so
             // 100 replaces it.
-            bool nearer = best == 0
+            bool better = best == 0
                 || (expected > 0 && Math.Abs(match - bestMatch) < 0.02f
                     ? Math.Abs(shift - expected) < Math.Abs(best - expected)
                     : match > bestMatch + 0.0001f || (Math.Abs(match - bestMatch) <= 0.0001f && matched > bestMatched));
-            if (nearer) { best = shift; bestMatch = match; bestMatched = matched; }
+            if (better) { best = shift; bestMatch = match; bestMatched = matched; }
         }
         return best;
     }
@@ -267,8 +266,8 @@ internal sealed class ScrollStitcher
             bool same = true;
             // Flatness is measured against the row's first compared pixel, so columns must not be
             // empty; Add replaces an empty column set with the whole band.
-            int e = pixels[at + columns[0]];
-            foreach (int x in columns) { int p = pixels[at + x]; h = (h ^ (uint)p) * 1099511628211; same &= p == e; }
+            int firstPixel = pixels[at + columns[0]];
+            foreach (int x in columns) { int p = pixels[at + x]; h = (h ^ (uint)p) * 1099511628211; same &= p == firstPixel; }
             hashes[y] = h;
             flat[y] = same;
         }
@@ -393,9 +392,9 @@ internal sealed class ScrollStitcher
     {
         // Both images are read in full as 32-bit ARGB and compared pixel by pixel.
         if (a.Size != b.Size) return false;
-        var x = ReadRows(a, 0, a.Height);
-        var y = ReadRows(b, 0, b.Height);
-        return x.AsSpan().SequenceEqual(y);
+        var pixelsA = ReadRows(a, 0, a.Height);
+        var pixelsB = ReadRows(b, 0, b.Height);
+        return pixelsA.AsSpan().SequenceEqual(pixelsB);
     }
 
     /// <summary>The generated image. Throws if no frame was added.</summary>
@@ -439,7 +438,7 @@ internal sealed class ScrollStitcher
             // bottom bands end in whatever was above them — a box that scrolled
             // with it, or a column that stopped at the page's own height — and
             // that stays at the very bottom of the image however far the page
-            // goes (#38). The window's sticky columns are exact; the rest of the
+            // goes. The window's sticky columns are exact; the rest of the
             // bottom rows are extended from the background below what they got.
             int columns = width - ignoreRight;
             // Side columns are rewritten only when the first frame shows detail there; plain side

@@ -401,19 +401,19 @@ sealed class SettingRow : Panel
         int textRight = wide || control is null ? Width - Padding.Right : control.Left - (int)(20 * S);
         int textWidth = Math.Max(10, textRight - Padding.Left);
         string? text = description?.Invoke();
-        int title1 = TextRenderer.MeasureText(g, "Ag", Font).Height;
-        int title2 = text is null ? 0 : TextRenderer.MeasureText(g, "Ag", SmallFont).Height;
+        int titleHeight = TextRenderer.MeasureText(g, "Ag", Font).Height;
+        int descriptionHeight = text is null ? 0 : TextRenderer.MeasureText(g, "Ag", SmallFont).Height;
         // Narrow rows centre title and description as one block. For example, Height 68, title 20
         // and description 17 give top 15. Wide rows pin the text near the top instead.
-        int top = wide ? (int)(14 * S) : (Height - title1 - title2) / 2;
+        int top = wide ? (int)(14 * S) : (Height - titleHeight - descriptionHeight) / 2;
 
         TextRenderer.DrawText(g, title, Font,
-            new Rectangle(Padding.Left, top, textWidth, title1), theme.Text,
+            new Rectangle(Padding.Left, top, textWidth, titleHeight), theme.Text,
             TextFormatFlags.Left | TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix);
         if (text is not null)
         {
             TextRenderer.DrawText(g, text, SmallFont,
-                new Rectangle(Padding.Left, top + title1, textWidth, title2), theme.SubText,
+                new Rectangle(Padding.Left, top + titleHeight, textWidth, descriptionHeight), theme.SubText,
                 TextFormatFlags.Left | TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix);
         }
     }

@@ -971,17 +971,17 @@ internal sealed class SettingsForm : Form
         protected override void OnPaint(PaintEventArgs e)
         {
             var g = e.Graphics;
-            var dpi = Dpi.Of(this) / 96F;
+            var scale = Dpi.Of(this) / 96F;
             // The icon is 32 pixels at 96 DPI and scales with the display; at 144 DPI it is 48,
             // and the text starts at 84.
-            var s = (int)(32 * dpi);
+            var size = (int)(32 * scale);
             g.InterpolationMode = InterpolationMode.HighQualityBicubic;
-            using (var icon = new Icon(TrayApp.AppIcon, new Size(s, s)))
-                g.DrawIcon(icon, new Rectangle((int)(14 * dpi), (Height - s) / 2, s, s));
+            using (var icon = new Icon(TrayApp.AppIcon, new Size(size, size)))
+                g.DrawIcon(icon, new Rectangle((int)(14 * scale), (Height - size) / 2, size, size));
 
             using var name = new Font("Segoe UI Semibold", 12F);
             using var sub = new Font("Segoe UI", 8.5F);
-            var left = (int)(56 * dpi);
+            var left = (int)(56 * scale);
             // The name and subtitle are measured together so the two lines are centered as one
             // block; the subtitle is drawn right under the measured height of the name.
             var nameTop = (Height - TextRenderer.MeasureText(g, "LiteShot", name).Height - TextRenderer.MeasureText(g, "Ag", sub).Height) / 2;

@@ -212,7 +212,7 @@ internal sealed class TrayApp : ApplicationContext
     ContextMenuStrip BuildMenu()
     {
         var menu = new ContextMenuStrip { Renderer = new ModernMenuRenderer() };
-        // Menu actions go through Delayed; hotkeys call the same methods directly.
+        // The capture items go through Delayed; hotkeys call the same methods directly.
         captureItem = new ToolStripMenuItem("Take screenshot", null, (_, _) => Delayed(() => StartCapture()));
         captureItem.Font = new Font(captureItem.Font, FontStyle.Bold);
         fullItem    = new ToolStripMenuItem("Capture full screen", null, (_, _) => Delayed(CaptureFullScreen));

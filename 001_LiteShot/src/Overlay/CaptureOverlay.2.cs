@@ -341,9 +341,9 @@ internal sealed partial class CaptureOverlay : Form
         menu.Items.Add(new ToolStripMenuItem("Add a font file…", null, (_, _) => AddFontFile()) { Padding = new Padding(2, 3, 2, 3) });
         ModernMenuRenderer.Attach(menu);
         ModernMenuRenderer.Attach(all.DropDown);
-        var font = textBar.Groups[0].Bounds;
+        var fontGroup = textBar.Groups[0].Bounds;
         // Opens 6 scaled pixels below the font group, with scrollY taken off its Y.
-        menu.Show(this, new Point((int)font.Left, (int)font.Bottom + Px(6) - scrollY));
+        menu.Show(this, new Point((int)fontGroup.Left, (int)fontGroup.Bottom + Px(6) - scrollY));
     }
 
     /// <summary>Pick a font file, add it to the user's fonts and apply it.</summary>
@@ -383,17 +383,16 @@ internal sealed partial class CaptureOverlay : Form
         var current = MathF.Round(StyleSource.Size / S);
         foreach (var size in FontSizeMenu)
         {
-            int v = size;
-            menu.Items.Add(new ToolStripMenuItem($"{size} px", null, (_, _) => SetTextSize(v))
+            menu.Items.Add(new ToolStripMenuItem($"{size} px", null, (_, _) => SetTextSize(size))
             {
                 Checked = Math.Abs(current - size) < .5f,
                 Padding = new Padding(2, 2, 2, 2)
             });
         }
         ModernMenuRenderer.Attach(menu);
-        var size1 = textBar.Groups[1].Bounds;
+        var sizeGroup = textBar.Groups[1].Bounds;
         // Opens under the whole size group, −, value and +, not just the value button.
-        menu.Show(this, new Point((int)size1.Left, (int)size1.Bottom + Px(6) - scrollY));
+        menu.Show(this, new Point((int)sizeGroup.Left, (int)sizeGroup.Bottom + Px(6) - scrollY));
     }
 
     // --- Ribbon faces -------------------------------------------------------------
@@ -405,7 +404,7 @@ internal sealed partial class CaptureOverlay : Form
         float pad = 14 * S, caret = 10 * S;
         // The name's box leaves the pad on both sides plus the caret's width and a small gap on
         // the right.
-        var glyph = new RectangleF(r.X + pad, r.Y, r.Width - pad * 2 - caret - 4 * S, r.Height);
+        var nameRect = new RectangleF(r.X + pad, r.Y, r.Width - pad * 2 - caret - 4 * S, r.Height);
         Font? f = null;
         // The name is drawn in the family it names; if Font construction throws ArgumentException,
         // f stays null and the UI font is used.
@@ -414,8 +413,8 @@ internal sealed partial class CaptureOverlay : Form
         f ??= Ui.MakeFont(14 * S);
         using (f)
         using (var ink = new SolidBrush(tone.Glyph))
-        using (var tabs = new StringFormat(StringFormatFlags.NoWrap) { Trimming = StringTrimming.EllipsisCharacter, LineAlignment = StringAlignment.Center })
-            g.DrawString(family, f, ink, glyph, tabs);
+        using (var format = new StringFormat(StringFormatFlags.NoWrap) { Trimming = StringTrimming.EllipsisCharacter, LineAlignment = StringAlignment.Center })
+            g.DrawString(family, f, ink, nameRect, format);
         // The caret is a down-pointing chevron centered in its slot: caret wide and half a caret
         // tall.
         float cx = r.Right - pad - caret / 2, cy = r.Y + r.Height / 2;
@@ -430,11 +429,11 @@ internal sealed partial class CaptureOverlay : Form
     private void PaintLetter(Graphics g, RectangleF r, GlassTone tone, string letter, FontStyle style)
     {
         // Uses the active glyph color when the style this button stands for is on.
-        var on = ((style == FontStyle.Bold ? StyleSource.Bold : StyleSource.Italic)) ? tone.OnGlyph : tone.Glyph;
+        var ink = ((style == FontStyle.Bold ? StyleSource.Bold : StyleSource.Italic)) ? tone.OnGlyph : tone.Glyph;
         // An italic capital, in a serif italic face: the button shows the style it makes.
         var family = style == FontStyle.Italic ? Ui.Family(new[] { "Georgia", "Segoe UI" }) : Ui.RegularFamily;
         using var font = new Font(family, r.Height * .95f, style, GraphicsUnit.Pixel);
-        Ui.DrawTextCentered(g, letter, font, on, r);
+        Ui.DrawTextCentered(g, letter, font, ink, r);
     }
 
     /// <summary>The look, drawn the way it makes the text: a capital A, on its plate,

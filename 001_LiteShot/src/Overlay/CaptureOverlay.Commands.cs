@@ -273,13 +273,12 @@ internal sealed partial class CaptureOverlay
         var menu = NewMenu();
         foreach (var (name, url) in ShareTargets)
         {
-            string template = url;
             menu.Items.Add(new ToolStripMenuItem(name, null, (_, _) =>
             {
                 if (closing) return;
                 Bitmap img = RenderSelection();
                 if (AppSettings.Current.AutoSaveCopies) ImageOutput.SaveToFolder(img);
-                app.Upload(img, UploadKind.Share, template);
+                app.Upload(img, UploadKind.Share, url);
                 CloseOverlay();
             }) { Padding = new Padding(2, 3, 2, 3) });
         }

@@ -71,9 +71,9 @@ internal sealed partial class CaptureOverlay
         // A page is already a scrolling capture, so that button goes.
         ToolGroup? cap = o.actions.GroupOf(o.scrollButton);
         if (cap != null) o.actions.Groups.Remove(cap);
-        // The hint is anchored near the page's top-left, inset at most PageTileOverlap across and
+        // The hint is anchored near the page's top-left, inset at most 240 across and
         // 140 down.
-        o.flashAnchor = new Point(x0 + Math.Min(pageImage.Width / 3, PageTileOverlap), y0 + Math.Min(area.Height / 2, 140));
+        o.flashAnchor = new Point(x0 + Math.Min(pageImage.Width / 3, 240), y0 + Math.Min(area.Height / 2, 140));
         o.LongFlash(note == null ? "Scroll to see the whole page" : note + " · scroll to see the page", o.flashAnchor);
         return o;
     }

@@ -75,8 +75,8 @@ internal sealed partial class CaptureOverlay : Form
         // The bars may not have been built yet, so there is no group to repaint.
         if (tools.Groups.Count == 0) return;
         // The last group is Undo and Redo, as built in BuildToolsBar.
-        var right = tools.Groups[^1];
-        InvalidateRect(right.Bounds, 2);
+        var undoGroup = tools.Groups[^1];
+        InvalidateRect(undoGroup.Bounds, 2);
     }
 
     private void SetTool(Tool t)
@@ -588,17 +588,17 @@ internal sealed partial class CaptureOverlay : Form
         if (scan is { IsCompletedSuccessfully: true } && query.Trim().Length > 0)
         {
             // Scan results are relative to the scanned area; move them onto the form.
-            RectangleF Screen(RectangleF r) => new(
+            RectangleF ToForm(RectangleF r) => new(
                 r.X + findScanArea.X,
                 r.Y + findScanArea.Y,
                 r.Width, r.Height);
             // Each word rectangle is shifted by the scanned area's origin, which is already in form
             // coordinates: a word at (5,5) in an area at (200,100) lands at (205,105).
-            hits = TextFinder.Find(scan.Result, query).Select(Screen).ToList();
+            hits = TextFinder.Find(scan.Result, query).Select(ToForm).ToList();
             // Nothing word-for-word: fall back to related matches rather than going silent
             if (hits.Count == 0)
             {
-                hits = TextFinder.FindRelated(scan.Result, query).Select(Screen).ToList();
+                hits = TextFinder.FindRelated(scan.Result, query).Select(ToForm).ToList();
                 related = hits.Count > 0;
             }
         }

@@ -34,7 +34,7 @@ internal readonly record struct GlassTone(bool Light, bool Bright = false)
 }
 
 /// <summary>
-/// 冻结截图的缩小背景：取样 / 裁圆角面板 / 右上亮边的唯一共享体。
+/// 冻结截图的缩小背景：取样 / 裁圆角面板 / 左上亮边的唯一共享体。
 /// 缩小背景按 Down 倍下采样再模糊，像素索引用物理坐标除以 Down 求得。
 /// </summary>
 internal sealed class GlassMaterial : IDisposable
@@ -226,7 +226,7 @@ internal sealed class GlassMaterial : IDisposable
         return new GlassTone(sum / count > 0.6); // 平均亮度超过 0.6 视为浅底
     }
 
-    /// <summary>画一面玻璃：缩小背景裁到圆角矩形 → 罩色 → 右上亮边 → 整体描边</summary>
+    /// <summary>画一面玻璃：缩小背景裁到圆角矩形 → 罩色 → 左上亮边 → 整体描边</summary>
     /// <param name="shadow">是否先画投影</param>
     public void Draw(Graphics g, RectangleF r, float radius, Rectangle lit, GlassTone tone, float s, bool shadow = true)
     {
@@ -299,7 +299,7 @@ internal sealed class GlassMaterial : IDisposable
         var inner = RectangleF.Inflate(r, -w, -w);
         if (inner.Width <= 1 || inner.Height <= 1) return;
         using var path = Ui.RoundRect(inner, Math.Max(0, radius - w));
-        // At 55° the brightest stop falls toward the top-right corner, as the summary says.
+        // At 55° the brightest stop falls toward the top-left corner, as the summary says.
         // strength scales every alpha, so 0.85 turns 210 into 178.
         using var mist = new LinearGradientBrush(
             RectangleF.Inflate(r, 1, 1), Color.White, Color.White, 55)

@@ -19,7 +19,7 @@ internal static class MarkerCursor
     /// </summary>
     private static readonly PointF Tip = new(3.5f, 28.5f);
     /// <summary>
-    /// The shown code never removes entries, so each cursor lives as long as the process.
+    /// Entries are never removed, so each cursor lives as long as the process.
     /// </summary>
     private static readonly Dictionary<(int color, int size), Cursor> Made = [];
     private const int Grid = 32;
@@ -56,13 +56,13 @@ internal static class MarkerCursor
         g.RotateTransform(-45f);   // 笔身朝右上方斜 45°
 
         var fill = Color.FromArgb(255, color);
-        using var outline = new Pen(Color.FromArgb(235, 24, 26, Grid), 1.3f) { LineJoin = LineJoin.Round };
+        using var outline = new Pen(Color.FromArgb(235, 24, 26, 32), 1.3f) { LineJoin = LineJoin.Round };
         using var paper = new SolidBrush(Color.White);
         using var ink = new SolidBrush(fill);
 
         // 笔尖：梯形
-        using var shaft = new GraphicsPath();
-        shaft.AddPolygon([new PointF(0, -1.5f), new PointF(6, -3.3f), new PointF(6, 3.3f), new PointF(0, 1.5f)]);
+        using var nib = new GraphicsPath();
+        nib.AddPolygon([new PointF(0, -1.5f), new PointF(6, -3.3f), new PointF(6, 3.3f), new PointF(0, 1.5f)]);
 
         // 笔身：白色圆角筒，笔尖与笔身之间一段白色接口
         using var barrel = Ui.RoundRect(new RectangleF(9, -5.0f, 21f, 10), 2.6f);
@@ -74,8 +74,8 @@ internal static class MarkerCursor
         g.DrawPath(outline, barrel);
         g.FillPath(paper, notch);
         g.DrawPath(outline, notch);
-        g.FillPath(ink, shaft);
-        g.DrawPath(outline, shaft);
+        g.FillPath(ink, nib);
+        g.DrawPath(outline, nib);
         return picture;
     }
 

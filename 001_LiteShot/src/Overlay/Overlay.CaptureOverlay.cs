@@ -29,11 +29,11 @@ internal sealed partial class CaptureOverlay
         // The dim layer is the selection minus each hit, inflated by the same 3S by 2S as the wash
         // paths. At S = 1, a 100 by 20 hit leaves a 106 by 24 hole that lines up exactly with its
         // wash.
-        using (Region toph = new(sel))
+        using (Region dimArea = new(sel))
         {
-            foreach (RectangleF hit in findHits) toph.Exclude(RectangleF.Inflate(hit, 3 * S, 2 * S));
-            using SolidBrush upper = new(Color.FromArgb(bright ? 125 : 85, Color.Black));
-            g.FillRegion(upper, toph);
+            foreach (RectangleF hit in findHits) dimArea.Exclude(RectangleF.Inflate(hit, 3 * S, 2 * S));
+            using SolidBrush dimBrush = new(Color.FromArgb(bright ? 125 : 85, Color.Black));
+            g.FillRegion(dimBrush, dimArea);
         }
         Color washColor = findRelated ? FindBlue : FindYellow;
         for (int i = 0; i < findHits.Count; i++)
@@ -79,15 +79,15 @@ internal sealed partial class CaptureOverlay
         {
             // The status is right-aligned inside the field with 14S of padding. For a field ending
             // at x = 400, S = 1 and a text 60 wide, drawing starts at x = 326.
-            SizeF width = Ui.Measure(status, smallFont);
+            SizeF textSize = Ui.Measure(status, smallFont);
             // The colour is chosen by exact string comparison. Failure texts are red, results from
             // related matching are blue, and anything else uses the secondary tone.
-            Color color = status == "No matches" || status == "Couldn't read" || status == "No OCR language"
+            Color statusColor = status == "No matches" || status == "Couldn't read" || status == "No OCR language"
                 ? (tone.Light ? Color.FromArgb(200, 40, 30) : Color.FromArgb(255, 120, 110))
                 : findRelated ? (tone.Light ? Color.FromArgb(0, 100, 220) : Color.FromArgb(100, 180, 255))
                 : tone.Secondary;
-            Ui.DrawText(g, status, smallFont, color,
-                new PointF(findFieldRect.Right - 14 * S - width.Width, findFieldRect.Y + (findFieldRect.Height - width.Height) / 2));
+            Ui.DrawText(g, status, smallFont, statusColor,
+                new PointF(findFieldRect.Right - 14 * S - textSize.Width, findFieldRect.Y + (findFieldRect.Height - textSize.Height) / 2));
         }
 
         // Without hits the arrows and the Highlight pill show the disabled colour and get no hover
@@ -110,13 +110,13 @@ internal sealed partial class CaptureOverlay
                 using GraphicsPath chip = Ui.RoundRect(button, button.Height / 2);
                 using (Pen outline = new(Ui.WithAlpha(glyph, tone.Bright ? 255 : 90), tone.Bright ? 2f * S : 1f)) g.DrawPath(outline, chip);
                 float mark = 16 * S;
-                float words = Ui.Measure("Highlight", smallFont).Width;
+                float labelWidth = Ui.Measure("Highlight", smallFont).Width;
                 // The marker, a 6S gap and the label are centred as one group. At S = 1, in a
                 // button 110 wide with the label measuring 52, the group starts at button.X + (110
                 // − 16 − 6 − 52) / 2 = button.X + 18.
-                float x = button.X + (button.Width - mark - 6 * S - words) / 2;
+                float x = button.X + (button.Width - mark - 6 * S - labelWidth) / 2;
                 Icons.Draw(g, new RectangleF(x, button.Y + (button.Height - mark) / 2, mark, mark), glyph, Icons.Marker, 1.8f);
-                Ui.DrawTextCentered(g, "Highlight", smallFont, glyph, new RectangleF(x + mark + 6 * S, button.Y, words, button.Height));
+                Ui.DrawTextCentered(g, "Highlight", smallFont, glyph, new RectangleF(x + mark + 6 * S, button.Y, labelWidth, button.Height));
             }
             else
             {
@@ -157,9 +157,9 @@ internal sealed partial class CaptureOverlay
             if (hit >= 0) { findIndex = hit; StepFind(0); return; }
             // This is tested before CloseFind so that clicking the find button while the bar is
             // open only closes it and does not press the button again.
-            bool reopen = findButton.Bounds.Contains(p);     // the bar's own way out
+            bool onFindButton = findButton.Bounds.Contains(p);     // the bar's own way out
             CloseFind();
-            if (reopen) return;
+            if (onFindButton) return;
         }
         if (aiMode.HasValue)
         {
@@ -171,9 +171,9 @@ internal sealed partial class CaptureOverlay
         if (paletteOpen)
         {
             if (paletteRect.Contains(p)) { PaletteClick(PaletteHit(p)); return; }
-            bool anchoredBrush = paletteAnchor?.Bounds.Contains(p) == true;
+            bool onAnchor = paletteAnchor?.Bounds.Contains(p) == true;
             ClosePalette();
-            if (anchoredBrush) return;    // same button again is a close, not close-and-reopen
+            if (onAnchor) return;    // same button again is a close, not close-and-reopen
         }
         // Buttons only arm on press. OnMouseUp fires the click if the release is still over them,
         // and capture makes sure that release arrives even outside the form.
